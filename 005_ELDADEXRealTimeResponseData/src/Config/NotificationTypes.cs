@@ -1,0 +1,11 @@
+namespace ELDADEXRealTimeResponseData.Config
+{
+	/// <summary>
+	/// DailyDigest takes the value two implicitly.
+	/// </summary>
+	public enum NotificationTypes
+	{
+		SingleMailForEveryEvent = 1,
+		DailyDigest
+	}
+}
