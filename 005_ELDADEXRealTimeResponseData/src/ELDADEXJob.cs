@@ -280,12 +280,12 @@ namespace ELDADEXRealTimeResponseData
                 }
                 catch (Exception _e)
                 {
-                    _result.ReturnCode = ResultSet.ReturnCodes.ParsingDataFailedNOK;
+                    _result.ReturnCode = ResultSet.ReturnCodes.JSONDeserializationError;
                     _result.LastException = _e;
                 }
             }
             else
-                _result.ReturnCode = ResultSet.ReturnCodes.NoDataSuppliedNOK;
+                _result.ReturnCode = ResultSet.ReturnCodes.FileContentError;
 
             return _result;
         }
@@ -312,15 +312,15 @@ namespace ELDADEXRealTimeResponseData
                     }
                     catch (Exception _e)
                     {
-                        _result.ReturnCode = ResultSet.ReturnCodes.ReadingFileFailedNOK;
+                        _result.ReturnCode = ResultSet.ReturnCodes.FileReadError;
                         _result.LastException = _e;
                     }
                 }
                 else
-                    _result.ReturnCode = ResultSet.ReturnCodes.FileNotFoundNOK;
+                    _result.ReturnCode = ResultSet.ReturnCodes.FileNotFound;
             }
             else
-                _result.ReturnCode = ResultSet.ReturnCodes.NoFilenameSuppliedNOK;
+                _result.ReturnCode = ResultSet.ReturnCodes.FileNameError;
 
             return _result;
         }
@@ -341,17 +341,17 @@ namespace ELDADEXRealTimeResponseData
                     MemoryStream _memory = new MemoryStream();
                     _serializer.WriteObject(_memory, this);
                     File.WriteAllBytes(fileName, _memory.ToArray());
-                    _result.ReturnCode = ResultSet.ReturnCodes.DataStoredToStreamOK;
+                    _result.ReturnCode = ResultSet.ReturnCodes.OK;
                     this._fileName = fileName;
                 }
                 catch (Exception _e)
                 {
-                    _result.ReturnCode = ResultSet.ReturnCodes.ParsingDataFailedNOK;
+                    _result.ReturnCode = ResultSet.ReturnCodes.JSONSerializationError;
                     _result.LastException = _e;
                 }
             }
             else
-                _result.ReturnCode = ResultSet.ReturnCodes.NoFilenameSuppliedNOK;
+                _result.ReturnCode = ResultSet.ReturnCodes.FileNameError;
 
             return _result;
         }

@@ -52,13 +52,13 @@ namespace ELDADEXRealTimeResponseData.Config
 						// Close is skipped when Deserialize throws, so the reader keeps the file
 						// open until it is collected.
 						xmlReader.Close();
-						resultSet.ReturnCode = ResultSet.ReturnCodes.ERROR_NO;
+						resultSet.ReturnCode = ResultSet.ReturnCodes.OK;
 					}
-					catch (Exception ex) { resultSet.ReturnCode = ResultSet.ReturnCodes.ERROR_DESERIALIZING_CONFIG_FILE; resultSet.LastException = ex; }
+					catch (Exception ex) { resultSet.ReturnCode = ResultSet.ReturnCodes.XMLDeserializationError; resultSet.LastException = ex; }
 				}
-				else resultSet.ReturnCode = ResultSet.ReturnCodes.ERROR_NO_CONFIG_FILE;
+				else resultSet.ReturnCode = ResultSet.ReturnCodes.FileNotFound;
 			}
-			else resultSet.ReturnCode = ResultSet.ReturnCodes.ERROR_INVALID_FILE_PATH;
+			else resultSet.ReturnCode = ResultSet.ReturnCodes.FileNameError;
 			validConfigRead = resultSet.IsOK;
 			return resultSet;
 		}
@@ -70,7 +70,7 @@ namespace ELDADEXRealTimeResponseData.Config
 		public ResultSet Write(string fileName, bool writeToTempFile = false)
 		{
 			// BuildTempFileName runs before the blank check, so a null or empty name throws from
-			// FileInfo instead of returning ERROR_INVALID_FILE_PATH.
+			// FileInfo instead of returning FileNameError.
 			if (writeToTempFile) fileName = BuildTempFileName(fileName);
 			ResultSet resultSet = new ResultSet();
 			if (!string.IsNullOrWhiteSpace(fileName))
@@ -81,11 +81,11 @@ namespace ELDADEXRealTimeResponseData.Config
 					XmlSerializer xmlSerializer = new XmlSerializer(typeof(Configuration));
 					xmlSerializer.Serialize(xmlWriter, ELDADEXConfiguration);
 					xmlWriter.Close();
-					resultSet.ReturnCode = ResultSet.ReturnCodes.ERROR_NO;
+					resultSet.ReturnCode = ResultSet.ReturnCodes.OK;
 				}
-				catch (Exception ex) { resultSet.ReturnCode = ResultSet.ReturnCodes.ERROR_SERIALIZING_CONFIG_FILE; resultSet.LastException = ex; }
+				catch (Exception ex) { resultSet.ReturnCode = ResultSet.ReturnCodes.XMLSerializationError; resultSet.LastException = ex; }
 			}
-			else resultSet.ReturnCode = ResultSet.ReturnCodes.ERROR_INVALID_FILE_PATH;
+			else resultSet.ReturnCode = ResultSet.ReturnCodes.FileNameError;
 			return resultSet;
 		}
 		public void DefaultConfig() { DefaultConfig(ConfigFileName); }

@@ -296,7 +296,7 @@ namespace ELDADEXRealTimeResponseData.Config
             if (settings != null && proxyType == ProxyType.MicrosoftProxy && settings.UseProxy == ProxyUsage.UseTheOtherProxySettings)
                 settings = GetProxySettings(ProxyType.DravotecProxy);
 
-            if (settings == null || settings.UseProxy == ProxyUsage.NooneUsesProxy)
+            if (settings == null || settings.UseProxy == ProxyUsage.NoProxy)
             {
                 settings = null;
                 return null;

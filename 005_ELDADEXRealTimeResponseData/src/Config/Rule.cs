@@ -21,9 +21,9 @@ namespace ELDADEXRealTimeResponseData.Config
 		private bool _virusRelated = false;
 		private bool _validForAllMailRecipients = false;
 		private string[] _mailRecipients = null;
-		private Actions _action = Actions.NoAction;
-		private MailFlags _mailSettings = MailFlags.NoSetting;
-		private Notifications _notification = Notifications.NoNotification;
+		private Actions _action = 0;
+		private MailFlags _mailSettings = 0;
+		private Notifications _notification = 0;
 		private NotificationTypes _adminNotificationType = NotificationTypes.SingleMailForEveryEvent;
 		private string _userFolder = null;
 		private ExchangeWellKnownFolderName _userWellKnownFolder;
@@ -277,9 +277,9 @@ namespace ELDADEXRealTimeResponseData.Config
 			VirusRelated = true;
 			ValidForAllMailRecipients = true;
 			MailRecipients = null;
-			Action = Actions.NoAction;
-			MailSettings = MailFlags.NoSetting;
-			Notification = Notifications.NoNotification;
+			Action = 0;
+			MailSettings = 0;
+			Notification = 0;
 			AdminNotificationType = NotificationTypes.SingleMailForEveryEvent;
 			UserFolder = null;
 			UserWellKnownFolder = ExchangeWellKnownFolderName.JunkEmail;
