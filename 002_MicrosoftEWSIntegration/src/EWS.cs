@@ -9,7 +9,7 @@ using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
-using static ELDADEXRealTimeResponseData.Config;
+using ELDADEXRealTimeResponseData.Config;
 
 namespace MicrosoftEWSIntegration
 {
@@ -78,7 +78,7 @@ namespace MicrosoftEWSIntegration
             {
                 try
                 {
-                    EWSService = new ExchangeService(Configuration.ELDADEXConfiguration.ExchangeServer.Version);
+                    EWSService = new ExchangeService((Microsoft.Exchange.WebServices.Data.ExchangeVersion)Configuration.ELDADEXConfiguration.ExchangeServer.Version);
                     logger.Trace($"Function[ConnectToEWS/{CallerId}] Using Exchange version: {Configuration.ELDADEXConfiguration.ExchangeServer.Version}");
                     EWSService.Credentials = new WebCredentials(Configuration.ELDADEXConfiguration.ExchangeServer.Credential.DecryptedId, Configuration.ELDADEXConfiguration.ExchangeServer.Credential.DecryptedSecret);
                     logger.Trace($"Function[ConnectToEWS/{CallerId}] User Id: {Configuration.ELDADEXConfiguration.ExchangeServer.Credential.DecryptedId}");
@@ -95,7 +95,7 @@ namespace MicrosoftEWSIntegration
                     }
 
                     ProxySettings proxyData = new ProxySettings();
-                    EWSService.WebProxy = Configuration.ELDADEXConfiguration.GetProxy(ProxyType.EWS, out proxyData);
+                    EWSService.WebProxy = Configuration.ELDADEXConfiguration.GetProxy(ProxyType.MicrosoftProxy, out proxyData);
                     if (proxyData != null)
                     {
                         logger.Debug($"Function[ConnectToEWS/{CallerId}] Using proxy (address:port): {proxyData.Url}:{proxyData.Port}");
@@ -224,11 +224,11 @@ namespace MicrosoftEWSIntegration
                     if (string.IsNullOrWhiteSpace(jobData.EventData.Recipient))
                     {
                         logger.Warn(jobData.JobId, $"Function[EWSFindMessages/{CallerId}] Missing mailbox/recipient name", jobData.RuleData.LogOnly);
-                        jobData.ActionResult |= ELDADEXJob.ActionResults.WrongInput;
+                        jobData.ActionResult |= ELDADEXJob.ActionResults.MailboxNotFound;
                         return null;
                     }
 
-                    WellKnownFolderName folderType = jobData.RuleData.SearchOption == SearchOptions.InboxOnly ? WellKnownFolderName.Inbox : WellKnownFolderName.MsgFolderRoot;
+                    WellKnownFolderName folderType = jobData.RuleData.SearchOption == SearchOptions.BrowseInboxOnly ? WellKnownFolderName.Inbox : WellKnownFolderName.MsgFolderRoot;
                     Mailbox ucTargetMailbox = new Mailbox(jobData.EventData.Recipient);
                     FolderId folderid = new FolderId(folderType, ucTargetMailbox);
                     FolderView fv = new FolderView(int.MaxValue);
@@ -236,6 +236,7 @@ namespace MicrosoftEWSIntegration
 
                     try
                     {
+                        if (folderType == WellKnownFolderName.Inbox) ret.AddRange(FindMessages(jobData.JobId, jobData.EventData.MimeId, folderid));
                         foreach (Folder f in EWSService.FindFolders(folderid, fv).Folders)
                         {
                             ret.AddRange(FindMessages(jobData.JobId, jobData.EventData.MimeId, f.Id));
@@ -260,7 +261,7 @@ namespace MicrosoftEWSIntegration
                 else
                 {
                     logger.Error(jobData.JobId, $"Function[EWSFindMessages/{CallerId}] No EWS Connection", jobData.RuleData.LogOnly);
-                    jobData.ActionResult |= ELDADEXJob.ActionResults.ServerFailure;
+                    jobData.ActionResult |= ELDADEXJob.ActionResults.ConnectionFailure;
                 }
             } while (fail);
 
@@ -310,15 +311,15 @@ namespace MicrosoftEWSIntegration
             if (!ConnectIfNot())
             {
                 logger.Error(jobData.JobId, $"Function[EWSProcessMessages/{CallerId}] No EWS Connection", jobData.RuleData.LogOnly);
-                result.ReturnCode = ResultSet.ReturnCodes.ServerError;
+                result.ReturnCode = ResultSet.ReturnCodes.ConnectionFailureEWS;
                 return result;
             }
 
             if (jobData.RuleData == null)
             {
                 logger.Error(jobData.JobId, $"Function[EWSProcessMessages/{CallerId}] Missing rule object", false);
-                result.ReturnCode = ResultSet.ReturnCodes.InitValueFailure;
-                jobData.Status = ELDADEXJob.JobStatus.Failed;
+                result.ReturnCode = ResultSet.ReturnCodes.ProcessingErrorMissingRule;
+                jobData.Status = ELDADEXJob.JobStatus.DoneWithError;
                 return result;
             }
 
@@ -331,7 +332,7 @@ namespace MicrosoftEWSIntegration
             {
                 result.LastExceptionMessage = ex.Message;
                 result.LastInnerExceptionMessage = ex.InnerException?.Message;
-                result.ReturnCode = ResultSet.ReturnCodes.SoapServiceError;
+                result.ReturnCode = ResultSet.ReturnCodes.ServiceRequestExceptionEWS;
                 result.Message = ex.ErrorCode.ToString();
                 return result;
             }
@@ -343,9 +344,9 @@ namespace MicrosoftEWSIntegration
             if (messages == null || messages.Count == 0)
             {
                 logger.Warn(jobData.JobId, $"Function[EWSProcessMessages/{CallerId}] No messages found", jobData.RuleData.LogOnly);
-                result.ReturnCode = ResultSet.ReturnCodes.NoValuesFound;
+                result.ReturnCode = ResultSet.ReturnCodes.ProcessingWarningNoMessages;
                 jobData.ActionResult |= ELDADEXJob.ActionResults.MessageNotFound;
-                jobData.Status = ELDADEXJob.JobStatus.NoResult;
+                jobData.Status = ELDADEXJob.JobStatus.DoneWithWarning;
                 return result;
             }
 
@@ -357,9 +358,9 @@ namespace MicrosoftEWSIntegration
                     if (message == null || message.Message == null)
                     {
                         logger.Warn(jobData.JobId, $"Function[EWSProcessMessages/{CallerId}] Empty message found", jobData.RuleData.LogOnly);
-                        result.ReturnCode = ResultSet.ReturnCodes.OutboundMessageNotIdentifiable;
-                        jobData.ActionResult |= ELDADEXJob.ActionResults.NoMailbox;
-                        jobData.Status = ELDADEXJob.JobStatus.Failed;
+                        result.ReturnCode = ResultSet.ReturnCodes.ProcessingErrorMissingEmailMessage;
+                        jobData.ActionResult |= ELDADEXJob.ActionResults.EmptyMessageFound;
+                        jobData.Status = ELDADEXJob.JobStatus.DoneWithError;
                         return result;
                     }
                     InternalMessageInformation msgInfo = new InternalMessageInformation()
@@ -378,7 +379,7 @@ namespace MicrosoftEWSIntegration
                     flagUpdated = SetMessageFlags(message.Message, jobData);
                     if (flagUpdated)
                     {
-                        jobData.ActionResult |= ELDADEXJob.ActionResults.FlagsChanged;
+                        jobData.ActionResult |= ELDADEXJob.ActionResults.MessageFlagsChanged;
                     }
 
                     if (!jobData.RuleData.LogOnly && flagUpdated)
@@ -388,24 +389,24 @@ namespace MicrosoftEWSIntegration
 
                     ResultSet moveResult = MoveOrDeleteMessage(jobData, message.Message);
                     result.GetResultValuesOnError(moveResult);
-                    jobData.Status = ResultSet.GetResultCategory(jobData.LastResult);
+                    jobData.Status = (ELDADEXJob.JobStatus)ResultSet.GetResultCategory(jobData.LastResult);
                 }
                 catch (Exception e)
                 {
                     logger.Error(jobData.JobId, e, $"Function[EWSProcessMessages/{CallerId}] ", null, jobData.RuleData.LogOnly);
-                    result.ReturnCode = ResultSet.ReturnCodes.UnexpectedError;
+                    result.ReturnCode = ResultSet.ReturnCodes.ProcessingError;
                     result.LastException = e;
-                    jobData.Status = ELDADEXJob.JobStatus.Failed;
+                    jobData.Status = ELDADEXJob.JobStatus.DoneWithError;
                     return result;
                 }
             }
 
-            jobData.Status = ResultSet.GetResultCategory(jobData.LastResult);
+            jobData.Status = (ELDADEXJob.JobStatus)ResultSet.GetResultCategory(jobData.LastResult);
 
             if (result.ReturnCode == ResultSet.ReturnCodes.OK && jobData.RuleData.LogOnly)
             {
-                result.ReturnCode = ResultSet.ReturnCodes.NoActionMadeLogOnly;
-                jobData.Status = ELDADEXJob.JobStatus.Skipped;
+                result.ReturnCode = ResultSet.ReturnCodes.ProcessedWithLogOnly;
+                jobData.Status = ELDADEXJob.JobStatus.LogOnly;
             }
             return result;
         }
@@ -429,80 +430,80 @@ namespace MicrosoftEWSIntegration
             else
             {
                 logger.Error(jobData.JobId, $"Function[EWSMoveOrDeleteMessage/{CallerId}] No EWS Connection", jobData.RuleData.LogOnly);
-                jobData.ActionResult |= ELDADEXJob.ActionResults.ServerFailure;
-                ret.ReturnCode = ResultSet.ReturnCodes.ServerError;
+                jobData.ActionResult |= ELDADEXJob.ActionResults.ConnectionFailure;
+                ret.ReturnCode = ResultSet.ReturnCodes.ConnectionFailureEWS;
                 return ret;
             }
 
             switch (jobData.RuleData.Action)
             {
-                case Actions.DeleteHard:
+                case Actions.Delete:
                     if (!jobData.RuleData.LogOnly)
                     {
                         message.Delete(DeleteMode.HardDelete);
                     }
-                    jobData.ActionResult |= ELDADEXJob.ActionResults.Deleted;
+                    jobData.ActionResult |= ELDADEXJob.ActionResults.MessageDeletedHard;
                     logger.Info(jobData.JobId, $"Function[EWSMoveOrDeleteMessage/{CallerId}] Message deleted (hard)", jobData.RuleData.LogOnly);
                     break;
 
-                case Actions.MoveInboxUndeliverable:
-                case Actions.MoveUserInbox:
-                case Actions.MoveOOF:
-                    folder = GetFolderId(jobData.JobId, jobData.EventData.Recipient, jobData.RuleData.UserFolder, GetFolderTypeFromRuleAction(jobData.RuleData.Action), jobData.RuleData.UserWellKnownFolder);
+                case Actions.MoveToWellKnownFolderSubfolder:
+                case Actions.MoveToWellKnownFolder:
+                case Actions.MoveToFolder:
+                    folder = GetFolderId(jobData.JobId, jobData.EventData.Recipient, jobData.RuleData.UserFolder, GetFolderTypeFromRuleAction(jobData.RuleData.Action), (WellKnownFolderName)jobData.RuleData.UserWellKnownFolder);
                     if (folder != null)
                     {
                         if (!jobData.RuleData.LogOnly)
                         {
                             message.Move(folder);
                         }
-                        jobData.ActionResult |= ELDADEXJob.ActionResults.Moved;
+                        jobData.ActionResult |= ELDADEXJob.ActionResults.MessageMoved;
                         logger.Info(jobData.JobId, $"Function[EWSMoveOrDeleteMessage/{CallerId}] Message moved", jobData.RuleData.LogOnly);
                     }
                     else
                     {
                         logger.Warn(jobData.JobId, $"Function[EWSMoveOrDeleteMessage/{CallerId}] User folder does not exist.", jobData.RuleData.LogOnly);
-                        jobData.ActionResult |= ELDADEXJob.ActionResults.FolderNotFound;
+                        jobData.ActionResult |= ELDADEXJob.ActionResults.DestinationFolderDoesNotExist;
                         if (!jobData.RuleData.LogOnly)
                         {
                             message.Delete(DeleteMode.MoveToDeletedItems);
                         }
-                        jobData.ActionResult |= ELDADEXJob.ActionResults.DeletedInstead;
+                        jobData.ActionResult |= ELDADEXJob.ActionResults.MessageMovedToDeletedItems;
                         logger.Info(jobData.JobId, $"Function[EWSMoveOrDeleteMessage/{CallerId}] Message deleted (soft) instead", jobData.RuleData.LogOnly);
-                        ret.ReturnCode = ResultSet.ReturnCodes.NoOperationMade;
+                        ret.ReturnCode = ResultSet.ReturnCodes.FolderDoesNotExistSoftdeletedInsteadOfMovedTo;
                     }
                     break;
 
-                case Actions.MoveAdminInboxUndeliverable:
-                case Actions.MoveAdminInbox:
-                case Actions.MoveAdminOOF:
-                    folder = GetFolderId(jobData.JobId, jobData.RuleData.AdminMailboxName, jobData.RuleData.AdminFolder, GetFolderTypeFromRuleAction(jobData.RuleData.Action), jobData.RuleData.AdminWellKnownFolder);
+                case Actions.MoveToWellKnownAdminFolderSubfolder:
+                case Actions.MoveToWellKnownAdminFolder:
+                case Actions.MoveToAdminFolder:
+                    folder = GetFolderId(jobData.JobId, jobData.RuleData.AdminMailboxName, jobData.RuleData.AdminFolder, GetFolderTypeFromRuleAction(jobData.RuleData.Action), (WellKnownFolderName)jobData.RuleData.AdminWellKnownFolder);
                     if (folder != null)
                     {
                         if (!jobData.RuleData.LogOnly && folder != null)
                         {
                             message.Move(folder);
                         }
-                        jobData.ActionResult |= ELDADEXJob.ActionResults.Moved;
+                        jobData.ActionResult |= ELDADEXJob.ActionResults.MessageMoved;
                         logger.Info(jobData.JobId, $"Function[EWSMoveOrDeleteMessage/{CallerId}] Message moved", jobData.RuleData.LogOnly);
                     }
                     else
                     {
                         logger.Warn(jobData.JobId, $"Function[EWSMoveOrDeleteMessage/{CallerId}] Admin folder does not exist.", jobData.RuleData.LogOnly);
-                        jobData.ActionResult |= ELDADEXJob.ActionResults.FolderNotFound;
+                        jobData.ActionResult |= ELDADEXJob.ActionResults.DestinationFolderDoesNotExist;
                         if (!jobData.RuleData.LogOnly)
                         {
                             message.Delete(DeleteMode.MoveToDeletedItems);
                         }
-                        jobData.ActionResult |= ELDADEXJob.ActionResults.DeletedInstead;
+                        jobData.ActionResult |= ELDADEXJob.ActionResults.MessageMovedToDeletedItems;
                         logger.Info(jobData.JobId, $"Function[EWSMoveOrDeleteMessage/{CallerId}] Message deleted (soft) instead", jobData.RuleData.LogOnly);
-                        ret.ReturnCode = ResultSet.ReturnCodes.NoOperationMade;
+                        ret.ReturnCode = ResultSet.ReturnCodes.FolderDoesNotExistSoftdeletedInsteadOfMovedTo;
                     }
                     break;
 
                 default:
-                    jobData.ActionResult |= ELDADEXJob.ActionResults.UnknownAction;
+                    jobData.ActionResult |= ELDADEXJob.ActionResults.UnsupportedAction;
                     ret.Message = $"Function[EWSMoveOrDeleteMessage/{CallerId}] Unsupported action";
-                    ret.ReturnCode = ResultSet.ReturnCodes.InvalidHandlingAction;
+                    ret.ReturnCode = ResultSet.ReturnCodes.ProcessedWithError;
                     logger.Warn(jobData.JobId, ret.Message, jobData.RuleData.LogOnly);
                     break;
             }
@@ -520,7 +521,7 @@ namespace MicrosoftEWSIntegration
             bool wasChanged = false;
             if (ConnectIfNot())
             {
-                bool markAsRead = (jobData.RuleData.MailSettings & Config.MailOptions.MarkAsRead) == Config.MailOptions.MarkAsRead;
+                bool markAsRead = (jobData.RuleData.MailSettings & MailFlags.SetReadFlag) == MailFlags.SetReadFlag;
                 if (markAsRead && !message.IsRead)
                 {
                     if (!jobData.RuleData.LogOnly)
@@ -566,7 +567,7 @@ namespace MicrosoftEWSIntegration
                 }
 
                 FolderId rootFolder = null;
-                if (folderType.HasValue && folderType.Value > FolderType.NoFolderType && (folderType.Value == FolderType.Inbox || folderType.Value == FolderType.InboxUndeliverable))
+                if (folderType.HasValue && folderType.Value > FolderType.None && (folderType.Value == FolderType.WellKnownFolder || folderType.Value == FolderType.SubFolder))
                 {
                     if (wellKnownFolder.HasValue)
                     {
@@ -587,7 +588,7 @@ namespace MicrosoftEWSIntegration
                     return null;
                 }
 
-                if (folderType.HasValue && folderType.Value == FolderType.Inbox)
+                if (folderType.HasValue && folderType.Value == FolderType.WellKnownFolder)
                 { //parameter folderPath will be ignored at this case, because of undefined usage
                     return rootFolder;
                 }
@@ -716,28 +717,27 @@ namespace MicrosoftEWSIntegration
         /// <returns></returns>
         private static FolderType GetFolderTypeFromRuleAction(Actions action)
         {
-            FolderType ret = FolderType.NoFolderType;
+            FolderType ret = FolderType.None;
             switch (action)
             {
-                case Actions.DeleteHard:
-                case Actions.DeleteSoft:
+                case Actions.Delete:
                 default:
-                    ret = FolderType.NoFolderType;
+                    ret = FolderType.None;
                     break;
 
-                case Actions.MoveInboxUndeliverable:
-                case Actions.MoveAdminInboxUndeliverable:
-                    ret = FolderType.InboxUndeliverable;
+                case Actions.MoveToWellKnownFolderSubfolder:
+                case Actions.MoveToWellKnownAdminFolderSubfolder:
+                    ret = FolderType.SubFolder;
                     break;
 
-                case Actions.MoveUserInbox:
-                case Actions.MoveAdminInbox:
-                    ret = FolderType.Inbox;
+                case Actions.MoveToWellKnownFolder:
+                case Actions.MoveToWellKnownAdminFolder:
+                    ret = FolderType.WellKnownFolder;
                     break;
 
-                case Actions.MoveOOF:
-                case Actions.MoveAdminOOF:
-                    ret = FolderType.OOF;
+                case Actions.MoveToFolder:
+                case Actions.MoveToAdminFolder:
+                    ret = FolderType.RootFolder;
                     break;
             }
             return ret;

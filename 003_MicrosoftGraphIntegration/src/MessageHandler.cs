@@ -138,19 +138,19 @@ namespace MicrosoftGraphIntegration
         /// <returns></returns>
         public async Task<ResultSet> ProcessMessagesAsync(ELDADEXJob jobData)
         {
-            ResultSet result = new ResultSet(ResultSet.ReturnCodes.Processing);
+            ResultSet result = new ResultSet(ResultSet.ReturnCodes.OK);
             if (!ConnectIf())
             {
                 logger.Error(jobData.JobId, $"Function[GraphProcessMessages/{CallerId}] No GraphAPI Connection", jobData.RuleData.LogOnly);
-                result.ReturnCode = ResultSet.ReturnCodes.ApiConnectionError;
+                result.ReturnCode = ResultSet.ReturnCodes.ConnectionFailureGraphAPI;
                 return result;
             }
             if (jobData.RuleData == null)
             {
                 // RuleData is null here, so log-only defaults to false for this log entry.
                 logger.Error(jobData.JobId, $"Function[GraphProcessMessages/{CallerId}] Missing rule", jobData.RuleData?.LogOnly ?? false);
-                result.ReturnCode = ResultSet.ReturnCodes.MissingRuleData;
-                jobData.Status = ELDADEXJob.JobStatus.Error;
+                result.ReturnCode = ResultSet.ReturnCodes.ProcessingErrorMissingRule;
+                jobData.Status = ELDADEXJob.JobStatus.DoneWithError;
                 return result;
             }
 
@@ -158,11 +158,11 @@ namespace MicrosoftGraphIntegration
             if (messages == null || messages.Count == 0)
             {
                 logger.Warn(jobData.JobId, $"Function[GraphProcessMessages/{CallerId}] No messages found", jobData.RuleData.LogOnly);
-                result.ReturnCode = ResultSet.ReturnCodes.NoMessagesFound;
+                result.ReturnCode = ResultSet.ReturnCodes.ProcessingWarningNoMessages;
                 // ActionResult is a flag set. Results are combined with |= and never cleared
                 // within a job.
-                jobData.ActionResult |= ELDADEXJob.ActionResults.NoMessageFound;
-                jobData.Status = ELDADEXJob.JobStatus.Warning;
+                jobData.ActionResult |= ELDADEXJob.ActionResults.MessageNotFound;
+                jobData.Status = ELDADEXJob.JobStatus.DoneWithWarning;
                 return result;
             }
 
@@ -175,9 +175,9 @@ namespace MicrosoftGraphIntegration
                     // fails the whole job as an invalid mail.
                     if (messages.Count > 1)
                         continue;
-                    result.ReturnCode = ResultSet.ReturnCodes.EmptyMessage;
-                    jobData.ActionResult |= ELDADEXJob.ActionResults.InvalidMail;
-                    jobData.Status = ELDADEXJob.JobStatus.Error;
+                    result.ReturnCode = ResultSet.ReturnCodes.ProcessingErrorMissingEmailMessage;
+                    jobData.ActionResult |= ELDADEXJob.ActionResults.EmptyMessageFound;
+                    jobData.Status = ELDADEXJob.JobStatus.DoneWithError;
                     return result;
                 }
 
@@ -206,7 +206,7 @@ namespace MicrosoftGraphIntegration
                     // the mailbox only through UpdateMessageAsync, which must run before the move
                     // or delete, while the message id is still valid.
                     var rc = SetMessageFlags(messageFolderModel.Message, jobData);
-                    if (rc) jobData.ActionResult |= ELDADEXJob.ActionResults.MailModified;
+                    if (rc) jobData.ActionResult |= ELDADEXJob.ActionResults.MessageFlagsChanged;
                     if (!jobData.RuleData.LogOnly && rc)
                         await UpdateMessageAsync(messageFolderModel.Message, jobData);
                     
@@ -214,25 +214,25 @@ namespace MicrosoftGraphIntegration
                     result.GetResultValuesOnError(deleteResult);
                     // The status is recalculated after each message, so the last processed message
                     // decides it until the final recalculation below.
-                    jobData.Status = ResultSet.GetResultCategory(jobData.LastResult);
+                    jobData.Status = (ELDADEXJob.JobStatus)ResultSet.GetResultCategory(jobData.LastResult);
                 }
                 catch (Exception ex)
                 {
                     logger.Error(jobData.JobId, ex, $"Function[GraphProcessMessages/{CallerId}] ", jobData.RuleData.LogOnly);
-                    result.ReturnCode = ResultSet.ReturnCodes.UnhandledException;
+                    result.ReturnCode = ResultSet.ReturnCodes.ProcessingError;
                     result.LastException = ex;
-                    jobData.Status = ELDADEXJob.JobStatus.Error;
+                    jobData.Status = ELDADEXJob.JobStatus.DoneWithError;
                     return result;
                 }
             }
 
-            jobData.Status = ResultSet.GetResultCategory(jobData.LastResult);
+            jobData.Status = (ELDADEXJob.JobStatus)ResultSet.GetResultCategory(jobData.LastResult);
             // A run that is still Processing after all messages and is in log-only mode is
             // reported as a simulation, not as a success.
-            if ((int)result.ReturnCode == (int)ResultSet.ReturnCodes.Processing && jobData.RuleData.LogOnly)
+            if ((int)result.ReturnCode == (int)ResultSet.ReturnCodes.OK && jobData.RuleData.LogOnly)
             {
-                result.ReturnCode = ResultSet.ReturnCodes.RemoveSimulation;
-                jobData.Status = ELDADEXJob.JobStatus.Simulation;
+                result.ReturnCode = ResultSet.ReturnCodes.ProcessedWithLogOnly;
+                jobData.Status = ELDADEXJob.JobStatus.LogOnly;
             }
 
             return result;
@@ -292,7 +292,7 @@ namespace MicrosoftGraphIntegration
                 else
                     logger.Error(jobData.JobId, $"Function[GraphFindMessages/{CallerId}] No connection established", jobData.RuleData.LogOnly);
 
-                jobData.ActionResult |= ELDADEXJob.ActionResults.ExchangeConnectionError;
+                jobData.ActionResult |= ELDADEXJob.ActionResults.ConnectionFailure;
                 retry = false;
             } while (retry);
             return result;
@@ -309,7 +309,7 @@ namespace MicrosoftGraphIntegration
             bool rc = false;
             if (ConnectIf())
             {
-                if ((jobData.RuleData.MailSettings & RuleParameter.Mail.Mark) != 0)
+                if ((jobData.RuleData.MailSettings & MailFlags.SetReadFlag) != 0)
                 {
                     if (message.IsRead.HasValue)
                     {
@@ -358,7 +358,7 @@ namespace MicrosoftGraphIntegration
         /// <returns></returns>
         private async Task<ResultSet> MoveOrDeleteMessageAsync(Message message, ELDADEXJob jobData)
         {
-            ResultSet result = new ResultSet(ResultSet.ReturnCodes.Processing);
+            ResultSet result = new ResultSet(ResultSet.ReturnCodes.OK);
             if (ConnectIf())
             {
                 logger.Debug(jobData.JobId, $"Function[GraphMoveOrDeleteMessage/{CallerId}] Id[{message?.Id}] used rule: {jobData.RuleData.Id}", jobData.RuleData.LogOnly);
@@ -367,39 +367,39 @@ namespace MicrosoftGraphIntegration
             else
             {
                 logger.Error(jobData.JobId, $"Function[GraphMoveOrDeleteMessage/{CallerId}] Id[{message?.Id}] No connection established", jobData.RuleData.LogOnly);
-                jobData.ActionResult |= ELDADEXJob.ActionResults.ExchangeConnectionError;
-                result.ReturnCode = ResultSet.ReturnCodes.ApiConnectionError;
+                jobData.ActionResult |= ELDADEXJob.ActionResults.ConnectionFailure;
+                result.ReturnCode = ResultSet.ReturnCodes.ConnectionFailureGraphAPI;
                 return result;
             }
 
             // The range test depends on the declared order of Actions: only values from
-            // DeleteMessage through MoveMessageToRootFolder are handled below. Anything outside it
+            // Delete through MoveToFolder are handled below. Anything outside it
             // is rewritten to a root-folder move with JunkEmail, and the rule data is changed in
             // place, so later messages of the same job see the rewritten action.
-            if (jobData.RuleData.Action < Actions.DeleteMessage || jobData.RuleData.Action > Actions.MoveMessageToRootFolder)
+            if (jobData.RuleData.Action < Actions.Delete || jobData.RuleData.Action > Actions.MoveToFolder)
             {
-                jobData.ActionResult |= ELDADEXJob.ActionResults.InvalidRule;
-                result.Message = $"Function[GraphMoveOrDeleteMessage/{CallerId}] Id[{message?.Id}] Unsupported action: {jobData.RuleData.Action} Changed to: {Actions.MoveMessageToRootFolder}, {ExchangeWellKnownFolderName.JunkEmail}";
-                result.ReturnCode = ResultSet.ReturnCodes.RuleNotSupported;
+                jobData.ActionResult |= ELDADEXJob.ActionResults.UnsupportedAction;
+                result.Message = $"Function[GraphMoveOrDeleteMessage/{CallerId}] Id[{message?.Id}] Unsupported action: {jobData.RuleData.Action} Changed to: {Actions.MoveToFolder}, {ExchangeWellKnownFolderName.JunkEmail}";
+                result.ReturnCode = ResultSet.ReturnCodes.ProcessedWithWarning;
 
                 logger.Warn(jobData.JobId, result.Message, jobData.RuleData.LogOnly);
-                jobData.RuleData.Action = Actions.MoveMessageToRootFolder;
+                jobData.RuleData.Action = Actions.MoveToFolder;
                 jobData.RuleData.UserWellKnownFolder = ExchangeWellKnownFolderName.JunkEmail;
             }
 
             switch (jobData.RuleData.Action)
             {
-                case Actions.DeleteMessage:
+                case Actions.Delete:
                     // In log-only mode the delete is skipped, but the result flag and the log line
                     // are still written, so simulations report what would have happened.
                     if (!jobData.RuleData.LogOnly)
                         await Client.Users[jobData.EventData.Recipient].Messages[message.Id].Request().DeleteAsync();
-                    jobData.ActionResult |= ELDADEXJob.ActionResults.MailDeleted;
+                    jobData.ActionResult |= ELDADEXJob.ActionResults.MessageDeletedHard;
                     logger.Info(jobData.JobId, $"Function[GraphMoveOrDeleteMessage/{CallerId}] Id[{message?.Id}] Message deleted (hard)", jobData.RuleData.LogOnly);
                     break;
-                case Actions.MoveMessageToWellKnownFolder:
-                case Actions.MoveMessageToSubFolder:
-                case Actions.MoveMessageToRootFolder:
+                case Actions.MoveToWellKnownFolder:
+                case Actions.MoveToWellKnownFolderSubfolder:
+                case Actions.MoveToFolder:
                     var folderType = GetFolderTypeFromRuleAction(jobData.RuleData.Action);
                     // For the root-folder type the well-known folder is always "msgfolderroot", so
                     // UserWellKnownFolder is not used there, including the JunkEmail value set by
@@ -416,7 +416,7 @@ namespace MicrosoftGraphIntegration
                     if (folder == null)
                     {
                         logger.Warn(jobData.JobId, $"Function[GraphMoveOrDeleteMessage/{CallerId}] Id[{message?.Id}] User folder does not exist.", jobData.RuleData.LogOnly);
-                        jobData.ActionResult |= ELDADEXJob.ActionResults.ExternalMailFolder;
+                        jobData.ActionResult |= ELDADEXJob.ActionResults.DestinationFolderDoesNotExist;
 
                         // "junkemail" is asked for directly here, not through
                         // GetWellKnownFolderName, so this fallback does not depend on the rule's
@@ -426,9 +426,9 @@ namespace MicrosoftGraphIntegration
                         {
                             if (!jobData.RuleData.LogOnly)
                                 result.Tag = await Client.Users[jobData.EventData.Recipient].MailFolders[folder.Id].Messages[message.Id].Move(folder.Id).Request().PostAsync();
-                            jobData.ActionResult |= ELDADEXJob.ActionResults.MailMovedMissingFolder;
+                            jobData.ActionResult |= ELDADEXJob.ActionResults.MessageMovedToJunkFolder;
                             logger.Warn(jobData.JobId, $"Function[GraphMoveOrDeleteMessage/{CallerId}] Id[{message?.Id}] Finally message moved to {folder.DisplayName}", jobData.RuleData.LogOnly);
-                            result.ReturnCode = ResultSet.ReturnCodes.MissingUserFolder;
+                            result.ReturnCode = ResultSet.ReturnCodes.FolderDoesNotExistMovedToJunkFolder;
                         }
                         else
                         {
@@ -436,16 +436,16 @@ namespace MicrosoftGraphIntegration
                             // the message rather than leaving it in the mailbox.
                             if (!jobData.RuleData.LogOnly)
                                 await Client.Users[jobData.EventData.Recipient].Messages[message.Id].Request().DeleteAsync();
-                            jobData.ActionResult |= ELDADEXJob.ActionResults.MailDeleted;
+                            jobData.ActionResult |= ELDADEXJob.ActionResults.MessageDeletedHard;
                             logger.Warn(jobData.JobId, $"Function[GraphMoveOrDeleteMessage/{CallerId}] Id[{message?.Id}] Message deleted (hard)", jobData.RuleData.LogOnly);
-                            result.ReturnCode = ResultSet.ReturnCodes.MissingDispositionRuleAction;
+                            result.ReturnCode = ResultSet.ReturnCodes.FolderDoesNotExistHarddeletedInsteadOfMovedTo;
                         }
                     }
                     else
                     {
                         if (!jobData.RuleData.LogOnly)
                             result.Tag = await Client.Users[jobData.EventData.Recipient].MailFolders[folder.Id].Messages[message.Id].Move(folder.Id).Request().PostAsync();
-                        jobData.ActionResult |= ELDADEXJob.ActionResults.MailMoved;
+                        jobData.ActionResult |= ELDADEXJob.ActionResults.MessageMoved;
                         logger.Info(jobData.JobId, $"Function[GraphMoveOrDeleteMessage/{CallerId}] Id[{message?.Id}] Message moved to {folder.DisplayName}", jobData.RuleData.LogOnly);
                     }
                     break;
@@ -463,16 +463,16 @@ namespace MicrosoftGraphIntegration
             FolderType folderType = FolderType.None;
             switch (action)
             {                
-                case Actions.MoveMessageToWellKnownFolder:
-                case Actions.MoveMessageToTopByKeyWordsWellKnownFolder:
+                case Actions.MoveToWellKnownFolder:
+                case Actions.MoveToWellKnownAdminFolder:
                     folderType = FolderType.WellKnownFolder;
                     break;
-                case Actions.MoveMessageToSubFolder:
-                case Actions.MoveMessageToTopByKeyWordsSubFolder:
+                case Actions.MoveToWellKnownFolderSubfolder:
+                case Actions.MoveToWellKnownAdminFolderSubfolder:
                     folderType = FolderType.SubFolder;
                     break;
-                case Actions.MoveMessageToRootFolder:
-                case Actions.MoveMessageToTopByKeyWordsRootFolder:
+                case Actions.MoveToFolder:
+                case Actions.MoveToAdminFolder:
                     folderType = FolderType.RootFolder;
                     break;
             }
@@ -558,7 +558,7 @@ namespace MicrosoftGraphIntegration
             {
                 case ExchangeWellKnownFolderName.DeletedItems:
                     return "deleteditems";
-                case ExchangeWellKnownFolderName.Draft:
+                case ExchangeWellKnownFolderName.Drafts:
                     return "drafts";
                 case ExchangeWellKnownFolderName.JunkEmail:
                     return "junkemail";

@@ -8,6 +8,9 @@ using Logger;
 using QuavaNia;
 using Xunit;
 
+// The logger and the mailbox store's root are one for the whole process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ELDADEX.Tests
 {
     public class FoundationTests : IDisposable
@@ -135,9 +138,12 @@ namespace ELDADEX.Tests
         [Fact]
         public void LoggerWritesTabSeparatedLinesAboveLevelIntoRotatedFile()
         {
-            var log = Logger.Logger.GetLog(_dir, "ELDADEX", "Test", "Test");
-            log.LogPath = _dir;
-            log.LogBaseFileName = "Test";
+            // The logger is one for the whole run: its folder must outlive this test.
+            string logDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ELDADEX.Tests")).FullName;
+            string baseName = "Test" + Guid.NewGuid().ToString("N");
+            var log = Logger.Logger.GetLog(logDir, "ELDADEX", "Test", "Test");
+            log.LogPath = logDir;
+            log.LogBaseFileName = baseName;
             log.LogRotation = LogRotationType.PerMonth;
             log.ApplicationLogLevel = Logger.LogLevel.Warning;
             log.WindowsEventLogLevel = Logger.LogLevel.Fatal;
@@ -146,7 +152,7 @@ namespace ELDADEX.Tests
             log.Warn("job2", "written", true);
             log.Error("job3", new InvalidOperationException("boom"), "failed", false);
 
-            string file = Path.Combine(_dir, $"Test_{DateTime.Now.ToUniversalTime():yyyyMM}.log");
+            string file = Path.Combine(logDir, $"{baseName}_{DateTime.Now.ToUniversalTime():yyyyMM}.log");
             Assert.Equal(file, log.LogFilePath);
             string[] lines = File.ReadAllLines(file);
             Assert.Equal(2, lines.Length);
