@@ -71,7 +71,7 @@ public partial class MainWindow
           }
           else
           {
-            if (result.ReturnCode == ReturnCode.ConfigFileNotReadableWithoutErrors)
+            if (result.ReturnCode == ResultSet.ReturnCodes.XMLDeserializationError)
             {
               MessageBox.Show($"The Melnoria ELDADEX Real-Time Response Service configuration file named: '{baseConfig.ConfigFileName}' could not be read without errors. The file contains incorrect elements or does not correspond to the required format.{Environment.NewLine}{Environment.NewLine}Application will be closed.", "Config file not readable", MessageBoxButton.OK, MessageBoxImage.Exclamation, default(MessageBox.MessageBoxDefaultButtons), 400d, 175d, WindowStartupLocation.CenterOwner);
               cont = false;

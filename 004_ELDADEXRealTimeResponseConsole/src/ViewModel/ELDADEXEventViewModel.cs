@@ -1,5 +1,5 @@
 using ELDADEXRealTimeResponseData;
-using QuavaNia.ResultSet;
+using static QuavaNia.ResultSet;
 using System;
 using System.IO;
 

@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -123,6 +122,15 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
         #region Properties
 
         public string EventDataInformationText { get; set; } = "No event data...";
+
+        private bool needToPublish;
+        /// <summary>
+        /// Set by Save when the configuration went to the temporary file, cleared by Publish.
+        /// </summary>
+        public bool NeedToPublish { get { return needToPublish; } set { needToPublish = value; OnPropertyChanged(nameof(NeedToPublish)); } }
+
+        private bool isNotPublished;
+        public bool IsNotPublished { get { return isNotPublished; } set { isNotPublished = value; OnPropertyChanged(nameof(IsNotPublished)); } }
 
         #endregion Properties
 
@@ -570,7 +578,7 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
         /// <summary>
         /// Nothing is deleted unless the operator confirms. For each selected event, the retry file
         /// is removed. If the matching job file exists in the data folder, it is marked
-        /// DiscardedWithError.
+        /// JobDeletedManually.
         /// </summary>
         private void ExecuteRetryQueueDelete(object obj)
         {
@@ -599,7 +607,7 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
                             ToolBox.RemoveFileExtension(fiFileInfo.Name, fiFileInfo.Extension) + "@@" + eldadexEventViewModel.JobId + fiFileInfo.Extension);
                         if (File.Exists(jsonFileName))
                         {
-                            new ELDADEXJob(jsonFileName) { ActionResult = ELDADEXJob.ActionResults.DiscardedWithError}.Write();
+                            new ELDADEXJob(jsonFileName) { ActionResult = ELDADEXJob.ActionResults.JobDeletedManually}.Write();
                         }
                     }
                     catch
@@ -1079,7 +1087,7 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
         {
             // The new rule gets the first free "New rule N" name and subscribes like the rules
             // loaded at startup, so its edits enable Save.
-            RuleViewModel ruleViewModel = new RuleViewModel(new Rule(GetNewRuleName(), DefaultRuleTypes.DefaultELDADEXRule), ruleViewModels, BaseConfig.ELDADEXConfiguration, this);
+            RuleViewModel ruleViewModel = new RuleViewModel(new Rule(GetNewRuleName(), DefaultRuleTypes.MoveMessagesToRecipientsJunkFolder), ruleViewModels, BaseConfig.ELDADEXConfiguration, this);
             ruleViewModel.PropertyChanged += RuleViewModel_PropertyChanged;
             // The new rule is inserted after the current rule. With no current rule (position -1),
             // it goes to the top. The view is then moved onto the new rule.

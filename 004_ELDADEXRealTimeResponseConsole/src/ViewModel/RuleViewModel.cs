@@ -312,25 +312,25 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
         /// </summary>
         public bool NotifyRecipient
         {
-            get { return (Notification & Notifications.Recipient) == Notifications.Recipient; }
+            get { return (Notification & Notifications.NotifyRecipient) == Notifications.NotifyRecipient; }
             set
             {
                 if (value)
-                    Notification |= Notifications.Recipient;
+                    Notification |= Notifications.NotifyRecipient;
                 else
-                    Notification &= ~Notifications.Recipient;
+                    Notification &= ~Notifications.NotifyRecipient;
             }
         }
 
         public bool NotifyAdministrator
         {
-            get { return (Notification & Notifications.Administrator) == Notifications.Administrator; }
+            get { return (Notification & Notifications.NotifyAdministrator) == Notifications.NotifyAdministrator; }
             set
             {
                 if (value)
-                    Notification |= Notifications.Administrator;
+                    Notification |= Notifications.NotifyAdministrator;
                 else
-                    Notification &= ~Notifications.Administrator;
+                    Notification &= ~Notifications.NotifyAdministrator;
             }
 
         }
@@ -341,11 +341,11 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
         /// </summary>
         public bool SingleMailForEveryEvent
         {
-            get { return AdminNotificationType == NotificationTypes.PerEvent; }
+            get { return AdminNotificationType == NotificationTypes.SingleMailForEveryEvent; }
             set
             {
                 if (value)
-                    AdminNotificationType = NotificationTypes.PerEvent;
+                    AdminNotificationType = NotificationTypes.SingleMailForEveryEvent;
             }
         }
 
@@ -413,7 +413,7 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
             this.rule = rule;
             this.config = config;
             this.masterViewModel = masterViewModel;
-            RuleActions = RuleAction.CreateRuleActionList(this.masterViewModel.SettingsViewModel.Version != ExchangeVersion.Office365);
+            RuleActions = RuleAction.CreateRuleActionList(this.masterViewModel.SettingsViewModel.Version != ExchangeVersion.GraphApi);
             IsDirty = false;
             HasErrors = false;
             Sync();
@@ -450,12 +450,12 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
             ErrorHelper.Check(invalidCharsString != null, nameof(Id), 3, "Rule name contains illegal character(s) " + invalidCharsString);
             // A folder name is required only when the chosen action moves mail into that folder.
             // With any other action an empty name is accepted.
-            ErrorHelper.Check(string.IsNullOrWhiteSpace(UserFolder) && (ActionFromModel == Actions.MoveToUserFolder || ActionFromModel == Actions.MoveToUserFolderByContentId), "userFolder", 1, "Foldername must contain at least one valid character.");
-            ErrorHelper.Check(string.IsNullOrWhiteSpace(AdminFolder) && (ActionFromModel == Actions.MoveToAdminFolder || ActionFromModel == Actions.MoveToAdminFolderByContentId), "AdminFolder", 1, "Foldername must contain at least one valid character.");
+            ErrorHelper.Check(string.IsNullOrWhiteSpace(UserFolder) && (ActionFromModel == Actions.MoveToFolder || ActionFromModel == Actions.MoveToWellKnownFolderSubfolder), nameof(UserFolder), 1, "Foldername must contain at least one valid character.");
+            ErrorHelper.Check(string.IsNullOrWhiteSpace(AdminFolder) && (ActionFromModel == Actions.MoveToAdminFolder || ActionFromModel == Actions.MoveToWellKnownAdminFolderSubfolder), "AdminFolder", 1, "Foldername must contain at least one valid character.");
             // An empty recipient list is an error only when "some recipients" is selected.
             ErrorHelper.Check(string.IsNullOrWhiteSpace(MailRecipientsStream) && SomeRecipients, nameof(MailRecipientsStream), 1, "Please select at least one e-mail address.");
             var atLeastOneWrongEmailAddress = false;
-            if (config.EmailValidation > EMailValidation.None && !string.IsNullOrWhiteSpace(MailRecipientsStream) && SomeRecipients)
+            if (config.EmailValidation > EmailValidationLevel.Off && !string.IsNullOrWhiteSpace(MailRecipientsStream) && SomeRecipients)
             {
                 // Each non-empty line is one entry. CR and LF are both split characters, so
                 // "a\r\nb" gives two entries and blank lines are dropped.
@@ -604,7 +604,7 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
             // The list is rebuilt first and the combo box refreshed before the saved value is
             // assigned again. This lets the selection bind to an item in the new list.
             string savedAction = Action;
-            RuleActions = RuleAction.CreateRuleActionList(e != ExchangeVersion.Office365);
+            RuleActions = RuleAction.CreateRuleActionList(e != ExchangeVersion.GraphApi);
             OnPropertyChanged(nameof(RuleActions));
             var savedItem = RuleActions.Find(x => x.Value == savedAction);
             if (savedItem != null)

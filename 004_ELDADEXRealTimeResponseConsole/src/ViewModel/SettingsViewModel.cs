@@ -584,26 +584,26 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
         /// <summary>
         /// Every rule is re-evaluated on each call, so a rule that passes must clear its own entry
         /// through ErrorHelper.Check. Entries are keyed by property name and the number 1. The
-        /// exchangeOnline branch decides whether the sender address is required at all.
+        /// GraphApi branch decides whether the sender address is required at all.
         /// </summary>
         public void Validate()
         {
             ErrorHelper.Check(string.IsNullOrWhiteSpace(Token), "Token", 1, "Please enter a valid Dravotec SIEM token.");
             ErrorHelper.Check(string.IsNullOrWhiteSpace(SiemUrl), "SiemUrl", 1, "Please enter a valid URL to the Dravotec SIEM Service.");
             ErrorHelper.Check(string.IsNullOrWhiteSpace(UserAccount), "UserAccount", 1,
-                Version == ExchangeVersion.exchangeOnline ? "Please enter a valid application identifier." : "Please enter a valid administrative user account to login into your Microsoft Exchange environment.");
+                Version == ExchangeVersion.GraphApi ? "Please enter a valid application identifier." : "Please enter a valid administrative user account to login into your Microsoft Exchange environment.");
             ErrorHelper.Check(string.IsNullOrWhiteSpace(Password), "Password", 1,
-                Version == ExchangeVersion.exchangeOnline ? "Please enter a valid application secret." : "Please enter a valid administrative password to login into your Microsoft Exchange environment.");
-            // Tenant is required only for exchangeOnline; for other versions an empty tenant
+                Version == ExchangeVersion.GraphApi ? "Please enter a valid application secret." : "Please enter a valid administrative password to login into your Microsoft Exchange environment.");
+            // Tenant is required only for GraphApi; for other versions an empty tenant
             // passes.
-            ErrorHelper.Check(string.IsNullOrWhiteSpace(Tenant) && Version == ExchangeVersion.exchangeOnline, "Tenant", 1, "Please enter a valid tenant name or identifier.");
+            ErrorHelper.Check(string.IsNullOrWhiteSpace(Tenant) && Version == ExchangeVersion.GraphApi, "Tenant", 1, "Please enter a valid tenant name or identifier.");
             // Zero and negative values are rejected, so the smallest accepted retention is 1.
             ErrorHelper.Check(LogRetentionTime <= 0, "LogRetentionTime", 1, "Please enter at least one day retention time for the log files.");
             ErrorHelper.Check(DataRetentionTime <= 0, "DataRetentionTime", 1, "Please enter at least one day retention time for the data files.");
             // How strict this check is depends on EmailValidation, which is why the
             // EmailValidation setter also raises a change for NotificationMailAddress.
             ErrorHelper.Check(!ToolBox.ValidateEMailAddress(NotificationMailAddress, EmailValidation), "NotificationMailAddress", 1, "Please enter a valid email address.");
-            if (Version == ExchangeVersion.exchangeOnline)
+            if (Version == ExchangeVersion.GraphApi)
             {
                 // in this case, we need a valid sender email address:
                 ErrorHelper.Check(string.IsNullOrWhiteSpace(NotificationSenderMailAddress) || !ToolBox.ValidateEMailAddress(NotificationSenderMailAddress, EmailValidation), "NotificationSenderMailAddress", 1, "Please enter a valid sender email address.");
@@ -673,7 +673,7 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
                            DravotecProxyCredentialId != configurationModel.DravotecWebService.Proxy.Credential.DecryptedId ||
                            DravotecProxyCredentialSecret != configurationModel.DravotecWebService.Proxy.Credential.DecryptedSecret ||
                            DravotecProxySkipProxyOnLocalAddresses != configurationModel.DravotecWebService.Proxy.SkipProxyOnLocalAddresses ||
-                           DravotecProxyUseProxy != configurationModel.DravotecWebService.Proxy.UseProxy ||
+                           DravotecProxyUseProxy != (LimitedProxyUsage)configurationModel.DravotecWebService.Proxy.UseProxy ||
                            MicrosoftProxySkipAddresses != configurationModel.ExchangeServer.Proxy.SkipAddresses ||
                            MicrosoftProxyUrl != configurationModel.ExchangeServer.Proxy.Url ||
                            MicrosoftProxyPort != configurationModel.ExchangeServer.Proxy.Port ||
@@ -732,7 +732,7 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
             this.DravotecProxyCredentialId = configurationModel.DravotecWebService.Proxy.Credential.DecryptedId;
             this.DravotecProxyCredentialSecret = configurationModel.DravotecWebService.Proxy.Credential.DecryptedSecret;
             this.DravotecProxySkipProxyOnLocalAddresses = configurationModel.DravotecWebService.Proxy.SkipProxyOnLocalAddresses;
-            this.DravotecProxyUseProxy = configurationModel.DravotecWebService.Proxy.UseProxy;
+            this.DravotecProxyUseProxy = (LimitedProxyUsage)configurationModel.DravotecWebService.Proxy.UseProxy;
             this.MicrosoftProxySkipAddresses = configurationModel.ExchangeServer.Proxy.SkipAddresses;
             this.MicrosoftProxyUrl = configurationModel.ExchangeServer.Proxy.Url;
             this.MicrosoftProxyPort = configurationModel.ExchangeServer.Proxy.Port;
@@ -804,7 +804,7 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
             this.configurationModel.DravotecWebService.Proxy.Credential.DecryptedId = this.DravotecProxyCredentialId;
             this.configurationModel.DravotecWebService.Proxy.Credential.DecryptedSecret = this.DravotecProxyCredentialSecret;
             this.configurationModel.DravotecWebService.Proxy.SkipProxyOnLocalAddresses = this.DravotecProxySkipProxyOnLocalAddresses;
-            this.configurationModel.DravotecWebService.Proxy.UseProxy = this.DravotecProxyUseProxy;
+            this.configurationModel.DravotecWebService.Proxy.UseProxy = (ProxyUsage)this.DravotecProxyUseProxy;
             this.configurationModel.ExchangeServer.Proxy.SkipAddresses = this.MicrosoftProxySkipAddresses;
             this.configurationModel.ExchangeServer.Proxy.Url = this.MicrosoftProxyUrl;
             this.configurationModel.ExchangeServer.Proxy.Port = this.MicrosoftProxyPort;
