@@ -126,7 +126,7 @@ namespace RalviTor
 
                     var wsUrl = new Uri(_config.ELDADEXConfiguration.DravotecWebService.Url);
                     var proxySettings = new ProxySettings();
-                    _socket.Options.Proxy = _config.ELDADEXConfiguration.GetProxy(ProxyType.SIEM, out proxySettings);
+                    _socket.Options.Proxy = _config.ELDADEXConfiguration.GetProxy(ProxyType.DravotecProxy, out proxySettings);
                     if (proxySettings != null)
                     {
                         _logger.Debug($"[DravotecForensicSIEMIntegration] Using proxy (address:port): {proxySettings.Url}:{proxySettings.Port}");
@@ -279,7 +279,7 @@ namespace RalviTor
             if (config == null ||
                 config.ELDADEXConfiguration == null)
             {
-                _logger.Error(null, $"[DravotecForensicSIEMIntegration/SendMail] Configuration not found or corrupt.");
+                _logger.Error((string)null, $"[DravotecForensicSIEMIntegration/SendMail] Configuration not found or corrupt.");
                 return;
             }
 
@@ -292,7 +292,7 @@ namespace RalviTor
 
                 IMicrosoftExchangeApi _exchange = null;
                 var MessageType = "DravotecForensicSIEMIntegration";
-                if (config.ELDADEXConfiguration.ExchangeServer.Version == ExchangeVersion.Graph)
+                if (config.ELDADEXConfiguration.ExchangeServer.Version == ExchangeVersion.GraphApi)
                 {
                     _exchange = new MessageHandler(config, MessageType);
                 }

@@ -23,7 +23,7 @@ namespace RalviTor
 
                 // The flags are checked independently, so a single job can notify the recipient
                 // and also queue or send the admin notice.
-                if (job.RuleData.Notification.HasFlag(NotificationFlags.SendRecipientNotification))
+                if (job.RuleData.Notification.HasFlag(Notifications.NotifyRecipient))
                 {
                     notification = new NotificationBuilder(exchange, config, job, MessageTypes.Users);
 
@@ -50,7 +50,7 @@ namespace RalviTor
                     }
                 }
 
-                if (job.RuleData.Notification.HasFlag(NotificationFlags.SendAdminNotification) && job.RuleData.AdminNotificationType == NotificationTypes.SuccessMailToOwner)
+                if (job.RuleData.Notification.HasFlag(Notifications.NotifyAdministrator) && job.RuleData.AdminNotificationType == NotificationTypes.SingleMailForEveryEvent)
                 {
                     notification = new NotificationBuilder(exchange, config, job, MessageTypes.Admin);
 
@@ -77,7 +77,7 @@ namespace RalviTor
                     }
                 }
 
-                if (job.RuleData.Notification.HasFlag(NotificationFlags.SendAdminNotification) && job.RuleData.AdminNotificationType == NotificationTypes.DailyDigest)
+                if (job.RuleData.Notification.HasFlag(Notifications.NotifyAdministrator) && job.RuleData.AdminNotificationType == NotificationTypes.DailyDigest)
                 {
                     // With no admin address on the rule, the digest goes to the Exchange
                     // credential's account.

@@ -76,7 +76,7 @@ namespace RalviTor
                     {
                         // Office 365 goes through Graph, other versions through EWS; a failed
                         // connection is only logged and the loop still runs.
-                        if (Config.ELDADEXConfiguration.ExchangeServer.Version == ExchangeVersion.Office365)
+                        if (Config.ELDADEXConfiguration.ExchangeServer.Version == ExchangeVersion.GraphApi)
                             _exchange = new MessageHandler(Config, "ProcessDailyDigest");
                         else
                             _exchange = new EWS(Config, "ProcessDailyDigest");

@@ -6,7 +6,6 @@ using ELDADEXRealTimeResponseData;
 using ELDADEXRealTimeResponseData.Config;
 
 using QuavaNia;
-using QuavaNia.Exceptions;
 
 using System;
 using System.IO;
@@ -31,6 +30,7 @@ namespace RalviTor
         private BaseConfig _config;
         private IMicrosoftExchangeApi _exchange;
         private Timer _timer;
+        private readonly object _passLock = new object();
 
         public event EventHandler<EventArgs> Aborted;
 
@@ -73,7 +73,7 @@ namespace RalviTor
                 {
                     try
                     {
-                        if (_config.ELDADEXConfiguration.ExchangeServer.Version == ExchangeVersion.Graph)
+                        if (_config.ELDADEXConfiguration.ExchangeServer.Version == ExchangeVersion.GraphApi)
                         {
                             _exchange = new MessageHandler(_config, "ProcessForensicSIEMFiles");
                         }
@@ -206,6 +206,14 @@ namespace RalviTor
         /// </summary>
         private async void ProcessFiles()
         {
+            // Watcher events and timer ticks can come on several threads at once, so the pass is
+            // claimed in one step.
+            lock (_passLock)
+            {
+                if (Running) return;
+                Running = true;
+            }
+
             if (_timer != null)
             {
                 _timer.Stop();
@@ -305,7 +313,7 @@ namespace RalviTor
                                     _logger.Error(job.JobId, e, rule.LogOnly);
                                     if (result == null)
                                     {
-                                        result = new ResultSet(ResultSet.ReturnCodes.SYS_ERROR);
+                                        result = new ResultSet(ResultSet.ReturnCodes.ProcessingError);
                                         result.LastException = e;
                                     }
                                     eldadexEvent.JobData.LastResult = result;
@@ -315,7 +323,7 @@ namespace RalviTor
                                 // Log-only runs and failures go to the retry folder, with the
                                 // .pzds suffix taken off and a counter added against name clashes.
                                 if ((result.ReturnCode == ResultSet.ReturnCodes.OK
-                                    || result.ReturnCode == ResultSet.ReturnCodes.EMPTY)
+                                    || result.ReturnCode == ResultSet.ReturnCodes.ProcessingWarningNoMessages)
                                     && rule.LogOnly == false)
                                 {
                                     eventFile.Delete();
@@ -331,11 +339,11 @@ namespace RalviTor
                                 // hasError carries over from earlier files in the loop, so after
                                 // one failure the files processed after it in the same pass send
                                 // no notification.
-                                if (!hasError && result.ReturnCode != ResultSet.ReturnCodes.LOG_ONLY)
+                                if (!hasError && result.ReturnCode != ResultSet.ReturnCodes.ProcessedWithLogOnly)
                                 {
                                     Notification.Notify(_config, job, _exchange);
                                 }
-                                else if (result.ReturnCode == ResultSet.ReturnCodes.LOG_ONLY)
+                                else if (result.ReturnCode == ResultSet.ReturnCodes.ProcessedWithLogOnly)
                                 {
                                     _logger.Warn(job.JobId, "Function[ProcessFiles] Notification skipped due to log-only-mode", rule.LogOnly);
                                 }
@@ -361,8 +369,8 @@ namespace RalviTor
 
                             // Catches files that failed outside the inner handlers. The path test
                             // keeps files already moved into the retry folder from being moved
-                            // again.
-                            if (hasError && !eventFile.FullName.StartsWith(_config.RetryPath))
+                            // again, the exists test a file already deleted.
+                            if (hasError && File.Exists(eventFile.FullName) && !eventFile.FullName.StartsWith(_config.RetryPath))
                             {
                                 eventFile.MoveTo(ToolBox.GetFilenameWithCounter(Path.Combine(_config.RetryPath, ToolBox.RemoveFileExtension(eventFile.Name, SERVICEFILEEXTENSION))));
                                 _logger.Debug($"Function[ProcessFiles] File moved to {eventFile.FullName} after error");

@@ -120,13 +120,12 @@ namespace ELDADEXRealTimeResponseData.Config
 		}
 		public bool CreateDirectories() { return CreateDirectories(null); }
 		/// <summary>
-		/// Appending "\\" first makes null become "\\", so the blank check below is true even
-		/// without a base path. Returns false in every case; success is shown only by the path
-		/// properties.
+		/// Without a base path the AppDataPath set before is kept. Returns false in every case;
+		/// success is shown only by the path properties.
 		/// </summary>
 		public bool CreateDirectories(string baseDataPath)
 		{
-			baseDataPath += "\\";
+			if (baseDataPath != null) baseDataPath += "\\";
 			bool returnValue = false;
 			if (!string.IsNullOrWhiteSpace(baseDataPath))
 			{
