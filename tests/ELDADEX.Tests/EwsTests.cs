@@ -22,7 +22,6 @@ namespace ELDADEX.Tests
 
         public EwsTests()
         {
-            Directory.CreateDirectory(Logger.Logger.GetLog().LogPath);
             foreach (string box in new[] { User, Admin })
                 foreach (string f in new[] { "Inbox/Sub", "Deleted Items", "Drafts", "Junk Email/Quarantine", "Sent Items", "Archive/2024" })
                     Directory.CreateDirectory(Path.Combine(Store, box, f));
