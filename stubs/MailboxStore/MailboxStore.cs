@@ -13,6 +13,10 @@ namespace MailboxStore
     {
         public const string ReadHeader = "X-Read";
 
+        // The well-known folders' names in a mailbox, by their EWS or Graph name; "" is the mailbox root.
+        public static readonly Dictionary<string, string> WellKnownFolders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        { ["msgfolderroot"] = "", ["inbox"] = "Inbox", ["deleteditems"] = "Deleted Items", ["drafts"] = "Drafts", ["junkemail"] = "Junk Email", ["sentitems"] = "Sent Items" };
+
         public static string Root
         {
             get

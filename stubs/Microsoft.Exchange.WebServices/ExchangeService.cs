@@ -2,7 +2,6 @@
 // enums and exceptions the project calls, served from the mailbox store on disk (MailboxStore.Store).
 // Sign-in is not rebuilt: the credential user must own a mailbox in the store, the password is not checked.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -61,12 +60,6 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public class ExchangeService
     {
-        private static readonly Dictionary<WellKnownFolderName, string> FolderNames = new Dictionary<WellKnownFolderName, string>
-        {
-            { WellKnownFolderName.DeletedItems, "Deleted Items" }, { WellKnownFolderName.Drafts, "Drafts" },
-            { WellKnownFolderName.Inbox, "Inbox" }, { WellKnownFolderName.MsgFolderRoot, "" }, { WellKnownFolderName.JunkEmail, "Junk Email" }
-        };
-
         public ExchangeVersion RequestedServerVersion { get; }
         public ExchangeCredentials Credentials { get; set; }
         public Uri Url { get; set; }
@@ -102,7 +95,7 @@ namespace Microsoft.Exchange.WebServices.Data
             }
             string address = id.Mailbox?.Address ?? user;
             if (!Store.MailboxExists(address)) throw new ServiceResponseException(ServiceError.ErrorNonExistentMailbox, $"The SMTP address has no mailbox associated with it: {address}");
-            try { return Store.FolderPath(address, FolderNames[id.FolderName.Value]); }
+            try { return Store.FolderPath(address, Store.WellKnownFolders[id.FolderName.Value.ToString()]); }
             catch (DirectoryNotFoundException) { throw new ServiceResponseException(ServiceError.ErrorFolderNotFound, "The specified folder could not be found in the store."); }
         }
 

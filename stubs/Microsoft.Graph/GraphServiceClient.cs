@@ -76,8 +76,6 @@ namespace Microsoft.Graph
 
     public class UserRequestBuilder
     {
-        private static readonly Dictionary<string, string> WellKnown = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
-        { ["msgfolderroot"] = "", ["inbox"] = "Inbox", ["deleteditems"] = "Deleted Items", ["drafts"] = "Drafts", ["junkemail"] = "Junk Email", ["sentitems"] = "Sent Items" };
         private static readonly Regex IdFilter = new Regex(@"^\s*internetMessageId\s+eq\s+'((?:[^']|'')*)'\s*$", RegexOptions.IgnoreCase);
         private readonly string user;
 
@@ -110,7 +108,7 @@ namespace Microsoft.Graph
         // A well-known name or a folder id; null for a well-known folder the mailbox lacks, if allowed.
         internal string Folder(string idOrName, bool lackingIsNull = false)
         {
-            if (WellKnown.TryGetValue(idOrName ?? "", out string name))
+            if (Store.WellKnownFolders.TryGetValue(idOrName ?? "", out string name))
             {
                 _ = Mailbox;
                 try { return Store.FolderPath(user, name); }
