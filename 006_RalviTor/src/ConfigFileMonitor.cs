@@ -81,6 +81,8 @@ namespace RalviTor
             KeepAlive = false;
 
             FileMonitor.EnableRaisingEvents = false;
+
+            FileMonitor.Dispose();
         }
 
         void ConfigFileMonitor_Renamed(object sender, RenamedEventArgs e)

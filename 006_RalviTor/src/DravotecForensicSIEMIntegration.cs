@@ -145,13 +145,17 @@ namespace RalviTor
                     _logger.Info($"[DravotecForensicSIEMIntegration] Connected to {_config.ELDADEXConfiguration.DravotecWebService.Url}");
                     _logger.Trace("[DravotecForensicSIEMIntegration] Awaiting events");
                     await Task.WhenAll(Receive(_socket, _config, _logger));
+                    // Receive ends when the server closes the connection: connect again.
+                    _connected = false;
                 }
                 catch (ThreadAbortException)
                 {
                     _connected = false;
                     _logger.Info("[DravotecForensicSIEMIntegration] Termination request received");
                 }
-                catch (WebSocketException e)
+                // A failure before the connection stands (a bad URL, a proxy error) counts as a
+                // failed try as well.
+                catch (Exception e) when (e is WebSocketException || !_connected)
                 {
                     _connected = false;
                     if (!KeepAlive)
@@ -205,6 +209,10 @@ namespace RalviTor
                 {
                     _connected = false;
                     _logger.Error(e, "[DravotecForensicSIEMIntegration] SIEM connection exception");
+                    if (KeepAlive)
+                    {
+                        Thread.Sleep(RETRYWAIT);
+                    }
                 }
                 finally
                 {
@@ -226,12 +234,18 @@ namespace RalviTor
             {
                 CancellationToken cancellationToken = new CancellationToken();
                 // A size of 0 means the default of 8192 bytes. A message larger than the buffer,
-                // or split into frames, arrives in pieces, and each piece is parsed by itself.
+                // or split into frames, arrives in pieces, which are joined up to its end.
                 byte[] buffer = new byte[(config.ELDADEXConfiguration.DravotecWebService.ReceiveBufferSize == 0 ?
                     _defaultBufferSize : config.ELDADEXConfiguration.DravotecWebService.ReceiveBufferSize)];
 
-                var result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), cancellationToken);
-                var triggered = Encoding.UTF8.GetString(buffer, 0, result.Count);
+                var message = new MemoryStream();
+                WebSocketReceiveResult result;
+                do
+                {
+                    result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), cancellationToken);
+                    message.Write(buffer, 0, result.Count);
+                } while (!result.EndOfMessage);
+                var triggered = Encoding.UTF8.GetString(message.ToArray());
 
                 var eldadexEvent = new ELDADEXEvent(triggered);
                 if (eldadexEvent.LastResult.IsOK)

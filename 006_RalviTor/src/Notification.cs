@@ -93,9 +93,9 @@ namespace RalviTor
 
                     FileInfo finfo = new FileInfo(job.FileName);
 
-                    // File.Copy without overwrite throws if a file with the same name is already
-                    // queued for this rule and recipient.
-                    File.Copy(job.FileName, Path.Combine(targetpath, finfo.Name));
+                    // A job queued again (a retried job keeps its id and file name) replaces its
+                    // earlier copy, so it is reported once.
+                    File.Copy(job.FileName, Path.Combine(targetpath, finfo.Name), true);
 
                     _logger.Info(
                             job.JobId,

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using QuavaNia;
 using ELDADEXRealTimeResponseData;
 using ELDADEXRealTimeResponseData.Config;
@@ -122,13 +123,15 @@ namespace RalviTor
 
             try
             {
+                _running = true;
+
                 // Every 5 seconds; each step checks its own schedule and returns immediately when
                 // nothing is due.
                 while (KeepAlive)
                 {                    
-                    // async void returns at its first await, so a slow send can overlap with later
-                    // calls; _lastDailyDigest is set only in finally.
-                    CreateDailyDigest();
+                    // Waits for the digest, so a slow send cannot overlap with the next call;
+                    // _lastDailyDigest is set only in finally.
+                    CreateDailyDigest().Wait();
 
                     Caretaking();
 
@@ -145,9 +148,14 @@ namespace RalviTor
             catch (Exception)
             {
             }
+
+            finally
+            {
+                _running = false;
+            }
         }
 
-        private async void CreateDailyDigest()
+        private async Task CreateDailyDigest()
         {
             // On first run the last digest is set to now, so nothing is sent until the next day
             // (or after the debug interval).

@@ -146,10 +146,18 @@ namespace RalviTor
                 observer.EnableRaisingEvents = false;
                 KeepAlive = false;
             }
-            catch (Exception)
+            catch (Exception e)
             {
                 _timer.Stop();
                 observer.EnableRaisingEvents = false;
+                _logger.Error(e);
+                IsAborted = true;
+                OnAborted(new EventArgs());
+            }
+            finally
+            {
+                _timer.Stop();
+                observer.Dispose();
             }
 
         }
@@ -220,12 +228,12 @@ namespace RalviTor
                 _logger.Debug("Function[ProcessFiles] OrphanedFileCheckTimer stopped");
             }
 
-            // Runs before the *.json scan, so files left as .pzds by an interrupted pass get their
-            // .json name back and are picked up again in this same pass.
-            RenameOrphanedPZDSFile();
-
             try
             {
+                // Runs before the *.json scan, so files left as .pzds by an interrupted pass get their
+                // .json name back and are picked up again in this same pass.
+                RenameOrphanedPZDSFile();
+
                 Running = true;
 
 
@@ -270,7 +278,7 @@ namespace RalviTor
                                 }
 
                                 var job = new ELDADEXJob(eldadexEvent, rule, _config.DataPath);
-                                _logger.Info(job.JobId, $"Function[ProcessFiles] Job Data stored for message id: {job.EventData.MimeId} in file{job.FileName}", rule.LogOnly);
+                                _logger.Info(job.JobId, $"Function[ProcessFiles] Job Data stored for message id: {job.EventData.MimeId} in file{job.FileName}", rule?.LogOnly == true);
 
                                 try
                                 {
@@ -279,7 +287,7 @@ namespace RalviTor
                                     // service stops mid-job.
                                     eventFile.MoveTo($"{eventFile.FullName}{SERVICEFILEEXTENSION}");
                                     eldadexEvent.JobData.FileName = eventFile.FullName;
-                                    _logger.Debug(job.JobId, $"Function[ProcessFiles] File renamed to {eventFile.FullName}", rule.LogOnly);
+                                    _logger.Debug(job.JobId, $"Function[ProcessFiles] File renamed to {eventFile.FullName}", rule?.LogOnly == true);
                                 }
                                 catch (IOException e)
                                 {
@@ -291,7 +299,7 @@ namespace RalviTor
                                     eventFile.MoveTo(newFileName);
                                     eldadexEvent.JobData.FileName = eventFile.FullName;
                                     _logger.Error(job.JobId, e,
-                                        $"Function[ProcessFiles] Possible file conflict with an existing '{SERVICEFILEEXTENSION}' file. File renamed to: {newFileName}", rule.LogOnly);
+                                        $"Function[ProcessFiles] Possible file conflict with an existing '{SERVICEFILEEXTENSION}' file. File renamed to: {newFileName}", rule?.LogOnly == true);
 
                                     continue;
                                 }
@@ -310,7 +318,7 @@ namespace RalviTor
                                 catch (Exception e)
                                 {
                                     hasError = true;
-                                    _logger.Error(job.JobId, e, rule.LogOnly);
+                                    _logger.Error(job.JobId, e, rule?.LogOnly == true);
                                     if (result == null)
                                     {
                                         result = new ResultSet(ResultSet.ReturnCodes.ProcessingError);
@@ -324,16 +332,16 @@ namespace RalviTor
                                 // .pzds suffix taken off and a counter added against name clashes.
                                 if ((result.ReturnCode == ResultSet.ReturnCodes.OK
                                     || result.ReturnCode == ResultSet.ReturnCodes.ProcessingWarningNoMessages)
-                                    && rule.LogOnly == false)
+                                    && rule?.LogOnly == false)
                                 {
                                     eventFile.Delete();
-                                    _logger.Info(job.JobId, "Function[ProcessFiles] SIEM File deleted.", rule.LogOnly);
+                                    _logger.Info(job.JobId, "Function[ProcessFiles] SIEM File deleted.", rule?.LogOnly == true);
                                 }
                                 else
                                 {
                                     eventFile.MoveTo(ToolBox.GetFilenameWithCounter(Path.Combine(_config.RetryPath, ToolBox.RemoveFileExtension(eventFile.Name, SERVICEFILEEXTENSION))));
                                     eldadexEvent.JobData.FileName = eventFile.FullName;
-                                    _logger.Info(job.JobId, $"Function[ProcessFiles] File moved to {eventFile.FullName} after processing error", rule.LogOnly);
+                                    _logger.Info(job.JobId, $"Function[ProcessFiles] File moved to {eventFile.FullName} after processing error", rule?.LogOnly == true);
                                 }
 
                                 // hasError carries over from earlier files in the loop, so after
@@ -345,11 +353,11 @@ namespace RalviTor
                                 }
                                 else if (result.ReturnCode == ResultSet.ReturnCodes.ProcessedWithLogOnly)
                                 {
-                                    _logger.Warn(job.JobId, "Function[ProcessFiles] Notification skipped due to log-only-mode", rule.LogOnly);
+                                    _logger.Warn(job.JobId, "Function[ProcessFiles] Notification skipped due to log-only-mode", rule?.LogOnly == true);
                                 }
                                 else
                                 {
-                                    _logger.Warn(job.JobId, "Function[ProcessFiles] Notification skipped after error", rule.LogOnly);
+                                    _logger.Warn(job.JobId, "Function[ProcessFiles] Notification skipped after error", rule?.LogOnly == true);
                                 }
 
                                 // Writes the event back only if the file still exists at its
@@ -384,10 +392,10 @@ namespace RalviTor
                 _logger.Error(e);
             }
 
-            // Reached even after an exception, so the flag is cleared and the timer is always
-            // re-armed.
+            // Reached even after an exception, so the flag is cleared and the timer is re-armed
+            // unless the worker is stopping.
             Running = false;
-            if (_timer != null)
+            if (_timer != null && KeepAlive)
             {
                 _timer.Start();
                 _logger.Debug("Function[ProcessFiles] OrphanedFileCheckTimer restarted");

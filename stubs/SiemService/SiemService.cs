@@ -1,9 +1,11 @@
 // Stand-in for the Dravotec SIEM service: a WebSocket server (RFC 6455, over TcpListener since
 // Mono's HttpListener does not accept WebSockets) on 127.0.0.1:PORT. A client whose
 // "Authorization: Bearer TOKEN" header matches TOKEN gets every *.json event file of FOLDER as one
-// text message; others get HTTP 401. The connection stays open until the client closes it.
+// text message; others get HTTP 401. The connection stays open until the client closes it, or
+// until the line "close" on standard input closes every open connection as the server ends a session.
 // Usage: mono SiemService.exe PORT TOKEN FOLDER
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -18,6 +20,7 @@ namespace SiemService
     {
         private static string _token;
         private static string _folder;
+        private static readonly List<Stream> _open = new List<Stream>();
 
         private static int Main(string[] args)
         {
@@ -31,6 +34,14 @@ namespace SiemService
             var listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Console.WriteLine($"SIEM stand-in listening on ws://127.0.0.1:{port}/, sending {Path.GetFullPath(_folder)}");
+            new Thread(() =>
+            {
+                for (string line; (line = Console.ReadLine()) != null;)
+                    if (line.Trim() == "close")
+                        lock (_open)
+                            foreach (Stream open in _open)
+                                SendFrame(open, 0x8, new byte[] { 0x03, 0xE8 }); // 1000: normal closure
+            }) { IsBackground = true }.Start();
             while (true)
             {
                 TcpClient client = listener.AcceptTcpClient();
@@ -60,10 +71,14 @@ namespace SiemService
                         $"Sec-WebSocket-Accept: {accept}\r\n\r\n");
                     Console.WriteLine($"Accepted {client.Client.RemoteEndPoint} ({lines[0]})");
 
-                    foreach (string file in Directory.GetFiles(_folder, "*.json").OrderBy(f => f, StringComparer.Ordinal))
+                    lock (_open)
                     {
-                        SendFrame(stream, 0x1, Encoding.UTF8.GetBytes(File.ReadAllText(file)));
-                        Console.WriteLine($"Sent {Path.GetFileName(file)}");
+                        foreach (string file in Directory.GetFiles(_folder, "*.json").OrderBy(f => f, StringComparer.Ordinal))
+                        {
+                            SendFrame(stream, 0x1, Encoding.UTF8.GetBytes(File.ReadAllText(file)));
+                            Console.WriteLine($"Sent {Path.GetFileName(file)}");
+                        }
+                        _open.Add(stream);
                     }
 
                     // Answers pings and close frames until the client closes.
@@ -88,6 +103,11 @@ namespace SiemService
                 catch (Exception e) when (e is IOException || e is SocketException)
                 {
                     Console.WriteLine($"Connection lost: {e.Message}");
+                }
+                finally
+                {
+                    lock (_open)
+                        _open.Remove(stream);
                 }
             }
         }

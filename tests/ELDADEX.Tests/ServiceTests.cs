@@ -129,6 +129,7 @@ namespace ELDADEX.Tests
             Assert.Equal(new[] { "d.json.pzds.conflict" }, Files(_config.QueuePath));
             Assert.Equal(new[] { "b.json.err" }, Files(_config.ErrorPath));
             Assert.Equal(new[] { "c.json" }, Files(_config.RetryPath));
+            Assert.Equal(ResultSet.ReturnCodes.ProcessingErrorMissingRule, new ELDADEXEvent(Path.Combine(_config.RetryPath, "c.json"), Encoding.UTF8).JobData.LastResult.ReturnCode);
 
             Environment.SetEnvironmentVariable("MAILBOX_STORE", Path.Combine(_dir, "gone"));
             Queue("e.json", User);
@@ -148,6 +149,12 @@ namespace ELDADEX.Tests
             Assert.True(WaitFor(() => Files(Store, User, "Inbox").Length == 2 && Files(Store, Admin, "Inbox").Length == 1));
             Assert.Contains("Subject: Real-Time Response: message handled", File.ReadAllText(Directory.GetFiles(Path.Combine(Store, Admin, "Inbox")).Single()));
             Assert.Empty(Directory.GetDirectories(_config.DigestPath));
+
+            // A job notified again, as a retried job is, keeps one place in the digest.
+            var digest = Job(User, new Rule { Id = "digest", Notification = Notifications.NotifyAdministrator, AdminNotificationType = NotificationTypes.DailyDigest, AdminNotificationAddress = Admin }, _config.DataPath);
+            Notification.Notify(_config, digest, ews);
+            Notification.Notify(_config, digest, ews);
+            Assert.Single(Files(_config.DigestPath, "digest", Admin));
 
             Environment.SetEnvironmentVariable("MAILBOX_STORE", Path.Combine(_dir, "gone"));
             var job = Job(User, rule, _config.DataPath);

@@ -52,7 +52,7 @@ namespace ELDADEX.Tests
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SiemService.exe");
-            _siem = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {port} {serverToken} \"{folder}\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            _siem = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {port} {serverToken} \"{folder}\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true });
             _siem.StandardOutput.ReadLine();
 
             _config.ELDADEXConfiguration.DravotecWebService.Url = $"ws://127.0.0.1:{port}/siem";
@@ -70,33 +70,46 @@ namespace ELDADEX.Tests
         }
 
         [Fact]
-        public void ReceivedEventsAreQueuedUnderTheirRmxIds()
+        public void ReceivedEventsAreQueuedUnderTheirRmxIdsAndAClosedConnectionIsOpenedAgain()
         {
+            string large = new string('x', 9000);
             var siem = Start("token",
                 "{\"rmxId\":\"rmx/1\",\"recipient\":\"a@x.test\"}",
                 "{\"rmxId\":\"rmx/1\",\"recipient\":\"b@x.test\"}",
                 "{\"recipient\":\"c@x.test\"}",
-                "this is no event");
+                "this is no event",
+                "{\"rmxId\":\"big\",\"recipient\":\"d@x.test\",\"metaData\":{\"details\":\"" + large + "\"}}");
 
-            Assert.True(WaitFor(() => Directory.GetFiles(_config.QueuePath).Length == 3, 20));
+            Assert.True(WaitFor(() => Directory.GetFiles(_config.QueuePath).Length == 4, 20));
             Assert.True(siem.Connected);
-            siem.KeepAlive = false;
-            Assert.Equal(new[] { "missing_rmxid.json", "rmx_1 (1).json", "rmx_1.json" },
+            Assert.Equal(new[] { "big.json", "missing_rmxid.json", "rmx_1 (1).json", "rmx_1.json" },
                 Directory.GetFiles(_config.QueuePath).Select(Path.GetFileName).OrderBy(n => n).ToArray());
             Assert.Contains("b@x.test", File.ReadAllText(Path.Combine(_config.QueuePath, "rmx_1 (1).json")));
+            Assert.Contains(large, File.ReadAllText(Path.Combine(_config.QueuePath, "big.json")));
+
+            // The server ends the session: the client connects again and gets the events anew.
+            _siem.StandardInput.WriteLine("close");
+            Assert.True(WaitFor(() => Directory.GetFiles(_config.QueuePath).Length == 8, 20));
+            siem.KeepAlive = false;
         }
 
         [Fact]
-        public void TenRefusedConnectionsMailTheAdministratorAndAbort()
+        public void TenFailedConnectionsMailTheAdministratorAndAbort()
         {
-            bool aborted = false;
-            var siem = Start("another-token");
-            siem.Aborted += (s, e) => aborted = true;
+            int aborted = 0;
+            var refused = Start("another-token");
+            _config.Write();
+            var badUrl = new BaseConfig(_config.ConfigFileName);
+            badUrl.ELDADEXConfiguration.DravotecWebService.Url = "siem";
+            var noUrl = new DravotecForensicSIEMIntegration();
+            refused.Aborted += (s, e) => Interlocked.Increment(ref aborted);
+            noUrl.Aborted += (s, e) => Interlocked.Increment(ref aborted);
+            new Thread(noUrl.Run) { IsBackground = true }.Start(badUrl);
 
-            Assert.True(WaitFor(() => aborted, 200));
-            Assert.True(siem.IsAborted);
-            Assert.True(WaitFor(() => Directory.GetFiles(Path.Combine(_dir, "store", Admin, "Inbox")).Length == 1, 20));
-            Assert.Contains("Possible SIEM connection failure", File.ReadAllText(Directory.GetFiles(Path.Combine(_dir, "store", Admin, "Inbox"))[0]));
+            Assert.True(WaitFor(() => aborted == 2, 200));
+            Assert.True(refused.IsAborted && noUrl.IsAborted);
+            Assert.True(WaitFor(() => Directory.GetFiles(Path.Combine(_dir, "store", Admin, "Inbox")).Length == 2, 20));
+            Assert.All(Directory.GetFiles(Path.Combine(_dir, "store", Admin, "Inbox")), mail => Assert.Contains("Possible SIEM connection failure", File.ReadAllText(mail)));
             Assert.Empty(Directory.GetFiles(_config.QueuePath));
         }
     }
