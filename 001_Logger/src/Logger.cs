@@ -219,7 +219,8 @@ namespace Logger
         {
             // Only the first GetLog call applies its arguments. Later calls return the same
             // instance and ignore what they pass in. Init runs first, so a null or blank argument
-            // keeps its default.
+            // keeps its default. The lock makes concurrent first calls wait until it is applied.
+            lock (_logger)
             if (!_logger.Initialised)
             {
                 _logger.Init();
@@ -795,7 +796,9 @@ namespace Logger
         public void Log(string jobid, LogLevel level, string info, Exception ex, bool? writeEventLog, bool logOnlyFlag)
         {
             // Levels are compared by their numeric values. With ApplicationLogLevel set to
-            // NoLogging (0), every level passes, including Trace (3).
+            // NoLogging (0), every level passes, including Trace (3). The lock keeps the shared
+            // stamp of one entry until its file path is built and the entry is written.
+            lock (_logger)
             if (level >= ApplicationLogLevel)
             {
                 // The stamp is stored in UTC before the file path is built, so LogFileName names
@@ -828,20 +831,20 @@ namespace Logger
 
                     bool retry = true;
 
-                    // Keeps retrying every 500 ms until the append succeeds, for example while
-                    // another process holds the file locked. There is no retry limit, so the
-                    // calling thread stays here as long as the write keeps failing, whatever the
-                    // cause.
+                    // Keeps retrying every 500 ms while the file cannot be opened, for example
+                    // while another process holds it locked. A missing folder, a file that may not
+                    // be written or a bad path does not pass by waiting: its exception goes to
+                    // the caller.
                     do
                     {
                         try
                         {
-                            // LogFilePath is evaluated on each attempt. If the rotation boundary
-                            // passes during retries, the entry goes to the new period's file.
+                            // LogFilePath is evaluated on each attempt. Under the lock the stamp
+                            // stays this entry's, so retries keep to its period's file.
                             System.IO.File.AppendAllLines(LogFilePath, logContent, System.Text.Encoding.UTF8);
                             retry = false;
                         }
-                        catch (Exception)
+                        catch (IOException e) when (!(e is DirectoryNotFoundException) && !(e is PathTooLongException))
                         {
                             retry = true;
                             Thread.Sleep(500); //- sleep 500ms          

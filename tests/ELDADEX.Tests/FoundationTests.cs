@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using ELDADEXRealTimeResponseData;
 using ELDADEXRealTimeResponseData.Config;
 using Logger;
@@ -158,6 +159,21 @@ namespace ELDADEX.Tests
             Assert.Equal(2, lines.Length);
             Assert.Equal(new[] { "LOGONLY", "WARN", "job2", "written" }, lines[0].Split('\t').Skip(1).ToArray());
             Assert.StartsWith("\t\tERROR\tjob3\tfailed\tSystem.InvalidOperationException: boom", lines[1].Substring(lines[1].IndexOf('\t')));
+        }
+
+        [Fact]
+        public void LoggerReportsMissingFolderInsteadOfRetryingForever()
+        {
+            var log = Logger.Logger.GetLog();
+            string logPath = log.LogPath;
+            log.LogPath = Path.Combine(_dir, "missing");
+            try
+            {
+                var write = Task.Run(() => log.Fatal(null, "lost", true));
+                Assert.True(((IAsyncResult)write).AsyncWaitHandle.WaitOne(5000), "the log call still retries");
+                Assert.IsType<DirectoryNotFoundException>(write.Exception.InnerException);
+            }
+            finally { log.LogPath = logPath; }
         }
     }
 }
