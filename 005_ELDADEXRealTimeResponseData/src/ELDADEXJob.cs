@@ -222,11 +222,11 @@ namespace ELDADEXRealTimeResponseData
                 this._eventData = eventData.Clone();
                 this._dataPath = dataPath;
                 CreateJobFileName();
-                this._lastResult = Write();
             }
             if (ruleData != null) this._ruleData = ruleData.Clone();
             if (!this._timeStamp.HasValue) this._timeStamp = DateTime.Now.ToUniversalTime();
             if (this._jobId == null) this._jobId = ToolBox.CreateUniqueId();
+            if (eventData != null) this._lastResult = Write();
         }
 
         public ELDADEXJob()

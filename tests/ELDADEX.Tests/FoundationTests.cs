@@ -76,6 +76,17 @@ namespace ELDADEX.Tests
         }
 
         [Fact]
+        public void ConfigurationWithoutRulesCountsMatchesAndChecksIds()
+        {
+            var configuration = new Configuration();
+            Assert.Equal(0, configuration.NumberOfActivatedRules);
+            Assert.Null(configuration.GetFirstMatchingRule(Event("bob@example.org", ELDADEXMetaData.ThreatTypes.URL)));
+            Assert.Null(configuration.GetLastMatchingRule(Event("bob@example.org", ELDADEXMetaData.ThreatTypes.VIRUS)));
+            Assert.Equal("New rule", configuration.CheckRuleId("New rule", true));
+            Assert.Null(configuration.CheckRuleId("New rule"));
+        }
+
+        [Fact]
         public void EventIsReadFromJsonFileAndWrittenBack()
         {
             string file = Path.Combine(_dir, "rmx-1.json");
@@ -127,12 +138,31 @@ namespace ELDADEX.Tests
         }
 
         [Fact]
+        public void JobFileWrittenAtCreationHoldsRuleAndTimeStamp()
+        {
+            var ev = new ELDADEXEvent(EventJson);
+            ev.JobData.FileName = Path.Combine(_dir, "rmx-1.json");
+
+            var stored = new ELDADEXJob(new ELDADEXJob(ev, Rule.GetDefaultRule(), _dir).FileName);
+            Assert.True(stored.LastResult.IsOK);
+            Assert.Equal("Move all messages", stored.RuleData?.Id);
+            Assert.True(stored.TimeStamp.HasValue);
+        }
+
+        [Fact]
         public void CredentialEncryptsAndDecrypts()
         {
             var credential = new Credential { DecryptedId = "svc@example.org", DecryptedSecret = "S3cret!" };
             Assert.NotEqual("S3cret!", credential.Secret);
             Assert.Equal("svc@example.org", credential.DecryptedId);
             Assert.Equal("S3cret!", credential.Clone().DecryptedSecret);
+        }
+
+        [Fact]
+        public void PlainCredentialIdAndMissingProxyCredentialsAreNoFault()
+        {
+            Assert.Null(new Credential { Id = "svc@example.org" }.DecryptedId);
+            Assert.True(new ProxySettings { Credential = null }.IsEqual(new ProxySettings { Credential = null }));
         }
 
         [Fact]

@@ -89,7 +89,7 @@ namespace ELDADEXRealTimeResponseData.Config
         {
             get
             {
-                Rule[] _hold = System.Array.FindAll<Rule>(Rules, delegate(Rule _rule) { return _rule.IsActive; });
+                Rule[] _hold = System.Array.FindAll<Rule>(Rules ?? new Rule[0], delegate(Rule _rule) { return _rule.IsActive; });
                 if (_hold == null) return 0;
                 return _hold.Length;
             }
@@ -204,7 +204,7 @@ namespace ELDADEXRealTimeResponseData.Config
 
         public Rule[] GetMatchingRules(ELDADEXEvent data)
         {
-            return Array.FindAll<Rule>(this.Rules, delegate(Rule _rule)
+            return Array.FindAll<Rule>(this.Rules ?? new Rule[0], delegate(Rule _rule)
               {
                   if (_rule.IsActive && ((_rule.UrlRelated && data?.MetaData?.InternalThreatType == ELDADEXMetaData.ThreatTypes.URL) || (_rule.VirusRelated && data?.MetaData?.InternalThreatType == ELDADEXMetaData.ThreatTypes.VIRUS)))
                       return IsMatchingRecipient(data?.Recipient, _rule);
@@ -269,7 +269,7 @@ namespace ELDADEXRealTimeResponseData.Config
             if (addCounter)
             {
                 int _i = 0;
-                while (Array.Find<Rule>(this.Rules, delegate(Rule _rule)
+                while (Array.Find<Rule>(this.Rules ?? new Rule[0], delegate(Rule _rule)
                   {
                       return _rule.Id.Trim() == _result.Trim();
                   }) != null)
@@ -280,7 +280,7 @@ namespace ELDADEXRealTimeResponseData.Config
             }
             else
             {
-                if (Array.Find<Rule>(this.Rules, delegate(Rule _rule)
+                if (Array.Find<Rule>(this.Rules ?? new Rule[0], delegate(Rule _rule)
                 {
                     return _rule.Id.Trim().ToLower() == value.Trim().ToLower() && (excludeIndex < 0 || (excludeIndex != _rule.RuleIndex));
                 }) == null)

@@ -43,7 +43,7 @@ namespace ELDADEXRealTimeResponseData.Config
         {
             get
             {
-                if (Id != null) return DecryptString(Id).Trim();
+                if (Id != null) return DecryptString(Id)?.Trim();
                 return null;
             }
             set { Id = EncryptString(value); }

@@ -107,11 +107,10 @@ namespace ELDADEXRealTimeResponseData.Config
 				 Port != data.Port ||
 				 SkipProxyOnLocalAddresses != data.SkipProxyOnLocalAddresses ||
 				 UseProxy != data.UseProxy) return false;
-			// Credential must be null on both sides or on neither; if both are null the next line
-			// throws NullReferenceException.
+			// Credential must be null on both sides or on neither; two null credentials are equal.
 			if ( Credential == null && data.Credential != null || Credential != null && data.Credential == null) return false;
 			// Credentials compare only by Id and Secret.
-			if (Credential.Id != data.Credential.Id || Credential.Secret != data.Credential.Secret ) return false;
+			if (Credential?.Id != data.Credential?.Id || Credential?.Secret != data.Credential?.Secret ) return false;
 			return true;
 		}
 	}
