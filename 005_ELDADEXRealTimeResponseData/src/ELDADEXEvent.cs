@@ -262,7 +262,7 @@ namespace ELDADEXRealTimeResponseData
                 }
                 catch (Exception _e)
                 {
-                    _result.ReturnCode = ResultSet.ReturnCodes.JSONSerializationError;
+                    _result.ReturnCode = _e is IOException || _e is UnauthorizedAccessException ? ResultSet.ReturnCodes.FileWriteError : ResultSet.ReturnCodes.JSONSerializationError;
                     _result.LastException = _e;
                 }
             }

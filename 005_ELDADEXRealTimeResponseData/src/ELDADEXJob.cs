@@ -346,7 +346,7 @@ namespace ELDADEXRealTimeResponseData
                 }
                 catch (Exception _e)
                 {
-                    _result.ReturnCode = ResultSet.ReturnCodes.JSONSerializationError;
+                    _result.ReturnCode = _e is IOException || _e is UnauthorizedAccessException ? ResultSet.ReturnCodes.FileWriteError : ResultSet.ReturnCodes.JSONSerializationError;
                     _result.LastException = _e;
                 }
             }
@@ -365,6 +365,7 @@ namespace ELDADEXRealTimeResponseData
             if (data._ruleData != null) this._ruleData = data.RuleData.Clone();
             if (data._messageInformationList != null)
             {
+                this._messageInformationList = null;
                 foreach (InternalMessageInformation _info in data._messageInformationList)
                     AddToMessageInformation(_info);
             }

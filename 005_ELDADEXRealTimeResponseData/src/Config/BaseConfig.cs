@@ -47,11 +47,8 @@ namespace ELDADEXRealTimeResponseData.Config
 					try
 					{
 						XmlSerializer xmlSerializer = new XmlSerializer(typeof(Configuration));
-						XmlTextReader xmlReader = new XmlTextReader(fileName);
-						ELDADEXConfiguration = (Configuration)xmlSerializer.Deserialize(xmlReader);
-						// Close is skipped when Deserialize throws, so the reader keeps the file
-						// open until it is collected.
-						xmlReader.Close();
+						using (XmlTextReader xmlReader = new XmlTextReader(fileName))
+							ELDADEXConfiguration = (Configuration)xmlSerializer.Deserialize(xmlReader);
 						resultSet.ReturnCode = ResultSet.ReturnCodes.OK;
 					}
 					catch (Exception ex) { resultSet.ReturnCode = ResultSet.ReturnCodes.XMLDeserializationError; resultSet.LastException = ex; }
@@ -77,10 +74,11 @@ namespace ELDADEXRealTimeResponseData.Config
 			{
 				try
 				{
-					XmlTextWriter xmlWriter = new XmlTextWriter(fileName, Encoding.UTF8);
-					XmlSerializer xmlSerializer = new XmlSerializer(typeof(Configuration));
-					xmlSerializer.Serialize(xmlWriter, ELDADEXConfiguration);
-					xmlWriter.Close();
+					using (XmlTextWriter xmlWriter = new XmlTextWriter(fileName, Encoding.UTF8))
+					{
+						XmlSerializer xmlSerializer = new XmlSerializer(typeof(Configuration));
+						xmlSerializer.Serialize(xmlWriter, ELDADEXConfiguration);
+					}
 					resultSet.ReturnCode = ResultSet.ReturnCodes.OK;
 				}
 				catch (Exception ex) { resultSet.ReturnCode = ResultSet.ReturnCodes.XMLSerializationError; resultSet.LastException = ex; }
