@@ -106,12 +106,14 @@ namespace Microsoft.Exchange.WebServices.Data
         private readonly string path;
         private readonly PropertySet propertySet;
 
-        public FolderId Id => new FolderId(Store.FolderId(path));
+        // Comes with the folder, as from the server: reading it makes no request.
+        public FolderId Id { get; }
         public string DisplayName => Path.GetFileName(path);
 
         internal Folder(ExchangeService service, string path, PropertySet propertySet)
         {
             this.service = service; this.path = path; this.propertySet = propertySet;
+            Id = new FolderId(Store.FolderId(path));
         }
 
         public static Folder Bind(ExchangeService service, WellKnownFolderName name) => Bind(service, new FolderId(name));
