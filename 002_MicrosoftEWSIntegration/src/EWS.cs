@@ -163,8 +163,8 @@ namespace MicrosoftEWSIntegration
                 return true;
             }
 
-            //  If there are errors in the certificate chain, look at each error to determine the cause.
-            if ((sslPolicyErrors & System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors) != 0)
+            //  If the only errors are in the certificate chain (the name matches), look at each error to determine the cause.
+            if (sslPolicyErrors == System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors)
             {
                 if (chain != null && chain.ChainStatus != null)
                 {
@@ -245,7 +245,8 @@ namespace MicrosoftEWSIntegration
                     catch (ServiceRequestException srex)
                     {
                         logger.Warn(jobData.JobId, srex, $"Function[EWSFindMessages/{CallerId}] Possible EWS connection failure, try to reconnect.", jobData.RuleData.LogOnly);
-                        //try to reconnect
+                        //try to reconnect, then search all folders again
+                        ret.Clear();
                         Connect();
                         fail = true;
                         continue;
@@ -281,6 +282,7 @@ namespace MicrosoftEWSIntegration
             if (string.IsNullOrWhiteSpace(messageId))
             {
                 logger.Warn(jobId, $"Function[EWSFindMessages/{CallerId}] Empty message-id");
+                return ret;
             }
 
             if (ConnectIfNot())
@@ -628,7 +630,7 @@ namespace MicrosoftEWSIntegration
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is ServiceRequestException))
             {
                 logger.Error(jobId, ex, $"Function[EWSGetFolderId/{CallerId}]");
             }
@@ -680,7 +682,7 @@ namespace MicrosoftEWSIntegration
                         }
                     }
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!(ex is ServiceRequestException))
                 {
                     logger.Error(jobId, ex, $"Function[EWSGetSubFolderId/{CallerId}]");
                 }
@@ -782,7 +784,7 @@ namespace MicrosoftEWSIntegration
 
             object Path;
             f.TryGetProperty(PR_FULL_FOLDER_PATH, out Path);
-            return ((string)Path).Replace((char)65534, '\\');
+            return ((string)Path)?.Replace((char)65534, '\\');
         }
     }
 

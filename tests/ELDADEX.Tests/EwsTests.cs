@@ -1,6 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
 using ELDADEXRealTimeResponseData;
 using ELDADEXRealTimeResponseData.Config;
 using Microsoft.Exchange.WebServices.Data;
@@ -37,24 +40,24 @@ namespace ELDADEX.Tests
         private string[] Where() => Directory.GetFiles(Store, "*.eml", SearchOption.AllDirectories)
             .Select(f => Path.GetDirectoryName(f).Substring(Store.Length + 1).Replace('\\', '/')).ToArray();
 
-        private EWS Ews(string user = Admin)
+        private EWS Ews(string user = Admin, string url = "https://localhost/EWS/Exchange.asmx", bool noCertCheck = false)
         {
             var config = new BaseConfig();
             config.ELDADEXConfiguration.ExchangeServer = new ExchangeConnection
             {
-                Version = ELDADEXRealTimeResponseData.Config.ExchangeVersion.Exchange2013_SP1, Url = "https://localhost/EWS/Exchange.asmx",
+                Version = ELDADEXRealTimeResponseData.Config.ExchangeVersion.Exchange2013_SP1, Url = url, DisableCertificateValidation = noCertCheck,
                 Credential = new Credential { DecryptedId = user, DecryptedSecret = "secret" }
             };
             return new EWS(config, "test");
         }
 
-        private (ResultSet, ELDADEXJob) Run(Rule rule, string recipient = User, string mimeId = MimeId)
+        private (ResultSet, ELDADEXJob) Run(Rule rule, string recipient = User, string mimeId = MimeId, EWS ews = null)
         {
             var ev = new ELDADEXEvent { Recipient = recipient, MimeId = mimeId };
             ev.JobData.FileName = Path.Combine(_dir, "event.json");
             rule.Id = "rule";
             var job = new ELDADEXJob(ev, rule, _dir);
-            return (Ews().ProcessMessagesAsync(job).Result, job);
+            return ((ews ?? Ews()).ProcessMessagesAsync(job).Result, job);
         }
 
         [Theory]
@@ -104,12 +107,17 @@ namespace ELDADEX.Tests
         }
 
         [Fact]
-        public void UnknownMessageIdAndInboxOnlySearch()
+        public void UnknownOrNoMessageIdAndInboxOnlySearch()
         {
             var (result, job) = Run(new Rule { Action = Actions.Delete }, mimeId: "<other@x.test>");
             Assert.Equal(RC.ProcessingWarningNoMessages, result.ReturnCode);
             Assert.Equal(AR.MessageNotFound, job.ActionResult);
             Assert.Equal(ELDADEXJob.JobStatus.DoneWithWarning, job.Status);
+
+            // An event without a message id finds nothing either.
+            (result, job) = Run(new Rule { Action = Actions.Delete }, mimeId: null);
+            Assert.Equal(RC.ProcessingWarningNoMessages, result.ReturnCode);
+            Assert.Equal(new[] { User + "/Inbox/Sub" }, Where());
 
             // Inbox-only search covers the Inbox itself, not only its subfolders.
             File.Delete(Path.Combine(Store, User, "Inbox/Sub/m1.eml"));
@@ -117,6 +125,39 @@ namespace ELDADEX.Tests
             (result, job) = Run(new Rule { Action = Actions.Delete, SearchOption = SearchOptions.BrowseInboxOnly });
             Assert.Equal(AR.MessageDeletedHard, job.ActionResult);
             Assert.Empty(Where());
+        }
+
+        [Fact]
+        public void RequestFailureMidSearchFindsEachMessageOnce()
+        {
+            // The store goes away while "Junk Email" is read (a FIFO holds the read), after Inbox/Sub was
+            // searched, and is back during the reconnect's 10 s autodiscover wait (empty Url). The FIFO's
+            // writer is another process: Mono refuses a second open of the file in this one.
+            string fifo = Path.Combine(Store, User, "Junk Email", "x.eml"), away = Path.Combine(_dir, "away"), flip = Path.Combine(_dir, "flip.sh");
+            Process.Start("mkfifo", $"\"{fifo}\"").WaitForExit();
+            File.WriteAllText(flip, $"exec 3>'{fifo}'; mv '{Store}' '{away}'; printf 'Subject: x\\n\\n' >&3; exec 3>&-\n"
+                + $"sleep 2; rm '{away}/{User}/Junk Email/x.eml'; mv '{away}' '{Store}'\n");
+            EWS ews = Ews(url: "");
+            Process writer = Process.Start("sh", flip);
+            var (result, job) = Run(new Rule { Action = Actions.Delete }, ews: ews);
+            Assert.True(writer.WaitForExit(5000));
+            Assert.Equal(RC.OK, result.ReturnCode);
+            Assert.Equal(AR.MessageDeletedHard, job.ActionResult);
+            Assert.Empty(Where());
+        }
+
+        [Fact]
+        public void RelaxedCertificateCheckStillRefusesNameMismatch()
+        {
+            RemoteCertificateValidationCallback before = ServicePointManager.ServerCertificateValidationCallback;
+            try
+            {
+                Ews(noCertCheck: true);
+                var check = (RemoteCertificateValidationCallback)ServicePointManager.ServerCertificateValidationCallback.GetInvocationList().Last();
+                Assert.True(check(null, null, null, SslPolicyErrors.RemoteCertificateChainErrors));
+                Assert.False(check(null, null, null, SslPolicyErrors.RemoteCertificateChainErrors | SslPolicyErrors.RemoteCertificateNameMismatch));
+            }
+            finally { ServicePointManager.ServerCertificateValidationCallback = before; }
         }
 
         [Fact]
