@@ -141,7 +141,7 @@ namespace MicrosoftGraphIntegration
             ResultSet result = new ResultSet(ResultSet.ReturnCodes.OK);
             if (!ConnectIf())
             {
-                logger.Error(jobData.JobId, $"Function[GraphProcessMessages/{CallerId}] No GraphAPI Connection", jobData.RuleData.LogOnly);
+                logger.Error(jobData.JobId, $"Function[GraphProcessMessages/{CallerId}] No GraphAPI Connection", jobData.RuleData?.LogOnly ?? false);
                 result.ReturnCode = ResultSet.ReturnCodes.ConnectionFailureGraphAPI;
                 return result;
             }
@@ -193,11 +193,11 @@ namespace MicrosoftGraphIntegration
                         MessageSubject = messageFolderModel.Message.Subject
                     };
 
-                    // When a folder was found, both folder fields are set to null.
+                    // When the parent folder was read, its name and id are recorded.
                     if (messageFolderModel.Folder != null)
                     {
-                        messageInformation.MessageFoundInFolder = null;
-                        messageInformation.MessageFoundInFolderId = null;
+                        messageInformation.MessageFoundInFolder = messageFolderModel.Folder.DisplayName;
+                        messageInformation.MessageFoundInFolderId = messageFolderModel.Folder.Id;
                     }
 
                     jobData.AddToMessageInformation(messageInformation);
@@ -273,7 +273,7 @@ namespace MicrosoftGraphIntegration
                         foreach (var message in messages)
                         {
                             MessageFolderModel messageFolderModel = new MessageFolderModel { Message = message };
-                            // The folder is read only for its metadata. A message without
+                            // The folder is read for its name and id. A message without
                             // ParentFolderId keeps Folder null.
                             if (!String.IsNullOrWhiteSpace(message.ParentFolderId))
                                 messageFolderModel.Folder = await Client.Users[jobData.EventData.Recipient].MailFolders[message.ParentFolderId].Request().GetAsync();
@@ -516,7 +516,14 @@ namespace MicrosoftGraphIntegration
                     {
                         foreach (var folderName in folders)
                         {
-                            var childFolders = await Client.Users[mailboxName].MailFolders[folder.Id].ChildFolders.Request().GetAsync();
+                            // Graph returns the child folders in pages: all pages are read.
+                            var page = await Client.Users[mailboxName].MailFolders[folder.Id].ChildFolders.Request().GetAsync();
+                            var childFolders = page?.ToList();
+                            while (page?.NextPageRequest != null)
+                            {
+                                page = await page.NextPageRequest.GetAsync();
+                                childFolders.AddRange(page);
+                            }
                             if (childFolders == null || childFolders.Count == 0)
                             {
                                 logger.Warn(jobId, $"Function[GraphGetFolderId/{CallerId}] MailBox[{mailboxName}] The folder '{folder.DisplayName}' does not contain any subfolders");

@@ -185,8 +185,24 @@ namespace Microsoft.Graph
         private readonly string id;
         internal MailFolderRequestBuilder(UserRequestBuilder user, string id) { this.user = user; this.id = id; }
         public GetRequest<MailFolder> Request() => new GetRequest<MailFolder>(() => UserRequestBuilder.ToFolder(user.Folder(id, true)));
-        public GetRequestBuilder<List<MailFolder>> ChildFolders => new GetRequestBuilder<List<MailFolder>>(() => Store.ChildFolders(user.Folder(id)).Select(UserRequestBuilder.ToFolder).ToList());
+        public GetRequestBuilder<MailFolderChildFoldersCollectionPage> ChildFolders => new GetRequestBuilder<MailFolderChildFoldersCollectionPage>(() => MailFolderChildFoldersCollectionPage.Get(user, id, 0));
         public CollectionRequestBuilder<MessageRequestBuilder> Messages => new CollectionRequestBuilder<MessageRequestBuilder>(message => new MessageRequestBuilder(user, message));
+    }
+
+    // One page of child folders: Graph pages them, 10 a page by default; NextPageRequest is null on the last page.
+    public class MailFolderChildFoldersCollectionPage : List<MailFolder>
+    {
+        private const int PageSize = 10;
+        public GetRequest<MailFolderChildFoldersCollectionPage> NextPageRequest { get; private set; }
+
+        internal static MailFolderChildFoldersCollectionPage Get(UserRequestBuilder user, string id, int skip)
+        {
+            string[] all = Store.ChildFolders(user.Folder(id));
+            var page = new MailFolderChildFoldersCollectionPage();
+            page.AddRange(all.Skip(skip).Take(PageSize).Select(UserRequestBuilder.ToFolder));
+            if (all.Length > skip + PageSize) page.NextPageRequest = new GetRequest<MailFolderChildFoldersCollectionPage>(() => Get(user, id, skip + PageSize));
+            return page;
+        }
     }
 
     public class ApplicationsRequestBuilder

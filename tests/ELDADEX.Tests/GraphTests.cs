@@ -63,6 +63,8 @@ namespace ELDADEX.Tests
             Assert.Equal(ELDADEXJob.ActionResults.MessageDeletedHard, job.ActionResult);
             Assert.Equal("Bad", job.MessageInformation.MessageSubject);
             Assert.True(job.MessageInformation.MessageWasUnRead);
+            Assert.Equal("Inbox", job.MessageInformation.MessageFoundInFolder);
+            Assert.False(string.IsNullOrEmpty(job.MessageInformation.MessageFoundInFolderId));
         }
 
         [Fact]
@@ -76,13 +78,16 @@ namespace ELDADEX.Tests
         }
 
         // The fallback codes (FolderDoesNotExist...) lie in the OK range, which GetResultValuesOnError
-        // does not take over: the job's action flags tell the fallback.
+        // does not take over: the job's action flags tell the fallback. Ten folders before Quarantine
+        // push it onto the second page of child folders.
         [Theory]
         [InlineData("Quarantine", false, "Deleted Items/Quarantine", ELDADEXJob.ActionResults.MessageMoved)]
+        [InlineData("Quarantine", false, "Deleted Items/Quarantine", ELDADEXJob.ActionResults.MessageMoved, 10)]
         [InlineData("Missing", false, "Junk Email", ELDADEXJob.ActionResults.DestinationFolderDoesNotExist | ELDADEXJob.ActionResults.MessageMovedToJunkFolder)]
         [InlineData("Quarantine/Missing", true, null, ELDADEXJob.ActionResults.DestinationFolderDoesNotExist | ELDADEXJob.ActionResults.MessageDeletedHard)]
-        public void SubfolderMoveFallsBackToJunkThenHardDelete(string subFolder, bool noJunkFolder, string expectedFolder, ELDADEXJob.ActionResults expected)
+        public void SubfolderMoveFallsBackToJunkThenHardDelete(string subFolder, bool noJunkFolder, string expectedFolder, ELDADEXJob.ActionResults expected, int foldersBefore = 0)
         {
+            for (int i = 0; i < foldersBefore; i++) Directory.CreateDirectory(Path.Combine(_store, User, "Deleted Items", "Folder" + i));
             if (noJunkFolder) Directory.Delete(Path.Combine(_store, User, "Junk Email"));
             var (result, job) = Process(Actions.MoveToWellKnownFolderSubfolder, ExchangeWellKnownFolderName.DeletedItems, subFolder);
             Assert.Equal(ReturnCodes.OK, result.ReturnCode);
