@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using ELDADEXRealTimeResponseConsole.Data;
+using ELDADEXRealTimeResponseConsole.View;
 using ELDADEXRealTimeResponseConsole.ViewModel;
 using ELDADEXRealTimeResponseData;
 using ELDADEXRealTimeResponseData.Config;
@@ -34,6 +35,14 @@ namespace ELDADEX.Tests
             Assert.Equal(Path.Combine(config.DataPath, "event@@" + listed.JobId + ".json"), job.FileName);
             Assert.Equal(new[] { job.FileName }, Files.GetELDADEXJobs(config.DataPath, "*.json"));
             Assert.Empty(Files.GetELDADEXEvents(Path.Combine(_dir, "missing"), "*.json"));
+        }
+
+        [Fact]
+        public void EnumerationListsTheMembersOfANullableEnum()
+        {
+            var members = (EnumerationExtension.EnumerationMember[])new EnumerationExtension(typeof(ExchangeVersion?)).ProvideValue(null);
+            Assert.Equal(Enum.GetValues(typeof(ExchangeVersion)).Cast<object>(), members.Select(m => m.Value));
+            Assert.Equal("Microsoft 365 Exchange Online", members.Single(m => ExchangeVersion.GraphApi.Equals(m.Value)).Description);
         }
     }
 }

@@ -76,8 +76,9 @@ public class EnumerationExtension : MarkupExtension
     /// <returns>変換済みの配列</returns>
     public override object ProvideValue(IServiceProvider serviceProvider)
     {
-      // Members come out in the order Enum.GetValues returns them, one per defined value.
-      return Enum.GetValues(EnumType)
+      // Members come out in the order Enum.GetValues returns them, one per defined value. A
+      // nullable enum type lists the values of its underlying enum.
+      return Enum.GetValues(Nullable.GetUnderlyingType(EnumType) ?? EnumType)
         .Cast<object>()
         .Select(enumValue => new EnumerationMember()
             {
@@ -94,9 +95,9 @@ public class EnumerationExtension : MarkupExtension
     /// <returns>Description文字列</returns>
     private string GetDescription(object enumValue)
     {
-      // The field is looked up by the value's name. The DescriptionAttribute text is preferred,
-      // otherwise the name itself is shown.
-      var descriptionAttribute = EnumType
+      // The field is looked up by the value's name on the value's own enum type. The
+      // DescriptionAttribute text is preferred, otherwise the name itself is shown.
+      var descriptionAttribute = enumValue.GetType()
         .GetField(enumValue.ToString())
         .GetCustomAttributes(typeof(DescriptionAttribute), false)
         .FirstOrDefault() as DescriptionAttribute;

@@ -151,8 +151,9 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
         }
 
         /// <summary>
-        /// Both commands are disabled during registration. Any exception from RegisterApp counts as
-        /// Cancel, so the dialog stays open and the commands are enabled again.
+        /// Both commands are disabled during registration. Any exception from RegisterApp is shown
+        /// to the user, with the id of an app already created, and counts as Cancel, so the dialog
+        /// stays open and the commands are enabled again.
         /// </summary>
         private async void ExecuteOk(object obj)
         {
@@ -164,9 +165,12 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
             {
                 registrationResult = await RegisterApp();
             }
-            catch
+            catch (Exception ex)
             {
                 registrationResult = MessageBoxResult.Cancel;
+                PrilaVio.Controls.MessageBox.Show("The app registration failed: " + ex.Message
+                    + (string.IsNullOrEmpty(ApplicationId) ? "" : "\r\n\r\nThe app with the id " + ApplicationId + " was already created and stays registered."),
+                    "App registration failed", MessageBoxButton.OK, MessageBoxImage.Hand);
             }
             // Yes is the only answer that writes settings and closes the dialog. IsUpdating then
             // stays set, because the dialog is closing.

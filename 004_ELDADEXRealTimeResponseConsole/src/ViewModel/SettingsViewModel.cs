@@ -829,8 +829,9 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
             }
             else
             {
-                // This branch is also taken when ServiceDirectories is null, and Add is then
-                // called on that null reference.
+                // This branch is also taken when ServiceDirectories is null; a new list is
+                // created then, as MainWindow does.
+                Properties.Settings.Default.ServiceDirectories ??= new();
                 Properties.Settings.Default.ServiceDirectories.Add(this.ServiceDataPath);
             }
             Properties.Settings.Default.AutoBackupConfigurationFile = this.AutoBackupConfigFile;
