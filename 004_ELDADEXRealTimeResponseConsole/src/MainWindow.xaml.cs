@@ -26,7 +26,8 @@ public partial class MainWindow
 
     /// <summary>
     /// Loops until the configuration loads or the window closes. Only a missing config file loops
-    /// again: it is written with defaults and then read on the next pass.
+    /// again: it is written with defaults and then read on the next pass, or, if that write fails,
+    /// the window closes.
     /// </summary>
     protected override void OnContentRendered(EventArgs e)
     {
@@ -81,9 +82,15 @@ public partial class MainWindow
             if (!File.Exists(baseConfig.ConfigFileName))
             {
               // The default configuration is written and then re-read by the loop, and the
-              // Settings tab is selected for review.
+              // Settings tab is selected for review. A failed write ends the loop and closes.
               baseConfig.DefaultConfig();
-              baseConfig.Write(false);
+              if (!baseConfig.Write(false).IsOK)
+              {
+                cont = false;
+                MessageBox.Show($"Config file '{baseConfig.ConfigFileName}' could not be created.{Environment.NewLine}{Environment.NewLine}Application will be closed.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand, default(MessageBox.MessageBoxDefaultButtons), 400d, 175d, WindowStartupLocation.CenterOwner);
+                Close();
+                continue;
+              }
               SettingsTabItem.IsSelected = true;
               MessageBox.Show("Config file was created. Please check the settings and the default rule.", "Config file created", MessageBoxButton.OK, MessageBoxImage.Asterisk, default(MessageBox.MessageBoxDefaultButtons), 400d, 175d, WindowStartupLocation.CenterOwner);
             }

@@ -240,8 +240,11 @@ public class ServiceControl : BaseViewModel
       try
       {
         // First throws when no service has this name. The catch then leaves ServiceController
-        // null, so ServiceFound is false and both commands stay disabled.
-        ServiceController = ServiceController.GetServices().First(x => x.ServiceName == _serviceName);
+        // null, so ServiceFound is false and both commands stay disabled. The controllers of all
+        // other services are disposed first.
+        var services = ServiceController.GetServices();
+        foreach (var other in services.Where(x => x.ServiceName != _serviceName)) other.Dispose();
+        ServiceController = services.First(x => x.ServiceName == _serviceName);
         Timer             = new DispatcherTimer();
         Timer.Tick       += Timer_Tick;
         // The interval is in whole seconds, so the default of 5 polls the status every 5 seconds

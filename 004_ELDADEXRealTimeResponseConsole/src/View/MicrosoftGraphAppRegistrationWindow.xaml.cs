@@ -13,8 +13,12 @@ namespace ELDADEXRealTimeResponseConsole.View
             InitializeComponent();
 
             // Closing the main window also closes this dialog, so it never outlives the console
-            // that opened it.
-            System.Windows.Application.Current.MainWindow.Closed += (s, e) => { this.Close(); };
+            // that opened it. The handler is removed when the dialog closes, so the main window
+            // does not keep closed dialogs alive.
+            Window mainWindow = System.Windows.Application.Current.MainWindow;
+            System.EventHandler closeWithMainWindow = (s, e) => { this.Close(); };
+            mainWindow.Closed += closeWithMainWindow;
+            Closed += (s, e) => { mainWindow.Closed -= closeWithMainWindow; };
             DataContextChanged += MicrosoftGraphAppRegistrationWindow_OnDataContextChanged;
         }
 

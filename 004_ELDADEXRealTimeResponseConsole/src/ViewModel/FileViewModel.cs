@@ -117,11 +117,14 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
             {
                 try
                 {
-                    // Read errors are swallowed; content stays null and callers see no exception.
+                    // On a read error content stays null and callers see no exception; the error is
+                    // kept in HasErrors and ErrorMessage.
                     this.content = System.IO.File.ReadAllText(this.fileInfo.FullName, System.Text.Encoding.UTF8);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    this.HasErrors = true;
+                    this.ErrorMessage = ex.Message;
                 }
             }
         }

@@ -521,12 +521,14 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
         /// <summary>
         /// A retry moves each selected event file back into the queue folder under the same name,
         /// for the service to pick up again. A failed move does not stop the loop. Both lists are
-        /// reloaded afterwards, so the moved events show up under the queue.
+        /// reloaded afterwards, so the moved events show up under the queue, and each event whose
+        /// move failed is marked with the error in the reloaded retry list.
         /// </summary>
         private void ExecuteRetryEvent(object obj)
         {
             if (retryViewModels == null || retryViewModels.Count == 0) return;
 
+            List<string> failedFileNames = new List<string>();
             foreach (ELDADEXEventViewModel eldadexEventViewModel in retryViewModels)
             {
                 if (eldadexEventViewModel.IsSelected)
@@ -540,14 +542,18 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
                     }
                     catch
                     {
-                        ((ELDADEXEventViewModel)retryListView.CurrentItem).HasErrors = true;
-                        ((ELDADEXEventViewModel)retryListView.CurrentItem).ErrorMessage = "File moving error.";
+                        failedFileNames.Add(eldadexEventViewModel.FileName);
                     }
 
                 }
             }
             GetQueue();
             GetRetries();
+            foreach (ELDADEXEventViewModel eldadexEventViewModel in retryViewModels.Where(e => failedFileNames.Contains(e.FileName)))
+            {
+                eldadexEventViewModel.HasErrors = true;
+                eldadexEventViewModel.ErrorMessage = "File moving error.";
+            }
         }
         #endregion RetryEventCommand
 
@@ -578,7 +584,8 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
         /// <summary>
         /// Nothing is deleted unless the operator confirms. For each selected event, the retry file
         /// is removed. If the matching job file exists in the data folder, it is marked
-        /// JobDeletedManually.
+        /// JobDeletedManually. Each event whose deletion failed is marked with the error in the
+        /// reloaded retry list.
         /// </summary>
         private void ExecuteRetryQueueDelete(object obj)
         {
@@ -591,6 +598,7 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
 
             if (result != MessageBoxResult.Yes) return;
 
+            List<string> failedFileNames = new List<string>();
             foreach (ELDADEXEventViewModel eldadexEventViewModel in retryViewModels)
             {
                 if (eldadexEventViewModel.IsSelected)
@@ -612,8 +620,7 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
                     }
                     catch
                     {
-                        ((ELDADEXEventViewModel)retryListView.CurrentItem).HasErrors = true;
-                        ((ELDADEXEventViewModel)retryListView.CurrentItem).ErrorMessage = "File deletion error.";
+                        failedFileNames.Add(eldadexEventViewModel.FileName);
                     }
                 }
             }
@@ -621,6 +628,11 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
             // Refresh, so the discarded result is shown before this method returns.
             GetData();
             GetRetries();
+            foreach (ELDADEXEventViewModel eldadexEventViewModel in retryViewModels.Where(e => failedFileNames.Contains(e.FileName)))
+            {
+                eldadexEventViewModel.HasErrors = true;
+                eldadexEventViewModel.ErrorMessage = "File deletion error.";
+            }
         }
         #endregion RetryQueueDeleteCommand
 
@@ -1120,9 +1132,10 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
         {
             if (ruleViewModels != null && ruleViewModels.Count > 0 && rulesListView.CurrentPosition >= 0)
             {
-                // The handler is detached before removal, so the removed rule can no longer
-                // re-enable Save.
+                // The handlers are detached before removal, so the removed rule can no longer
+                // re-enable Save or follow version changes, and is not kept alive by the settings.
                 ruleViewModels[rulesListView.CurrentPosition].PropertyChanged -= RuleViewModel_PropertyChanged;
+                SettingsViewModel.ExchangeVersionHasChanged -= ruleViewModels[rulesListView.CurrentPosition].SettingsViewModel_ExchangeVersionHasChanged;
                 ruleViewModels.RemoveAt(rulesListView.CurrentPosition);
                 IsDirty = true;
             }

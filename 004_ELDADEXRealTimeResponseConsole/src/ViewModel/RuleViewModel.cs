@@ -599,7 +599,7 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
         /// current action is still in the new list it is kept. If not, the second name declared in
         /// Actions is used and the user folder is reset to JunkEmail.
         /// </summary>
-        void SettingsViewModel_ExchangeVersionHasChanged(object sender, ExchangeVersion e)
+        internal void SettingsViewModel_ExchangeVersionHasChanged(object sender, ExchangeVersion e)
         {
             // The list is rebuilt first and the combo box refreshed before the saved value is
             // assigned again. This lets the selection bind to an item in the new list.
