@@ -60,10 +60,12 @@ namespace ELDADEX.Tests
         private void Message(string id) => File.WriteAllText(Path.Combine(Store, User, "Inbox", id + ".eml"),
             $"Message-ID: <{id}@evil.test>\r\nSubject: Invoice {id}\r\nFrom: eve@evil.test\r\nTo: {User}\r\nDate: Mon, 01 Jan 2024 10:00:00 GMT\r\n\r\nHi\r\n");
 
+        // Written beside the queue and moved in, so the watcher never sees a half-written file.
         private void Queue(string name, string recipient, string mimeId = "<m1@evil.test>")
         {
-            File.WriteAllText(Path.Combine(_config.QueuePath, name), recipient == null ? "{ broken" :
+            File.WriteAllText(Path.Combine(_dir, name), recipient == null ? "{ broken" :
                 $"{{\"recipient\":\"{recipient}\",\"sender\":\"eve@evil.test\",\"mimeId\":\"{mimeId}\",\"rmxId\":\"r\",\"metaData\":{{\"threatType\":\"URL\"}}}}");
+            File.Move(Path.Combine(_dir, name), Path.Combine(_config.QueuePath, name));
             Thread.Sleep(20);
         }
 
