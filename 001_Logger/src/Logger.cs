@@ -105,8 +105,7 @@ namespace Logger
 
                 // The name is base, underscore, timestamp, dot, extension. A null base or
                 // extension leaves that part empty.
-                string fname = string.Format("{0}_{1}.{2}", LogBaseFileName, timestamp, LogBaseFileExtension);
-                return fname;
+                return string.Format("{0}_{1}.{2}", LogBaseFileName, timestamp, LogBaseFileExtension);
             }
         }
 
@@ -805,7 +804,7 @@ namespace Logger
                 // the file after the UTC date of this entry, not the local date. Near midnight,
                 // entries can land in the next or previous day's file compared with local time.
                 _lastTimeStamp = System.DateTime.Now.ToUniversalTime();
-                string lo = (logOnlyFlag) ? "LOGONLY" : "";
+                string logOnlyMarker = (logOnlyFlag) ? "LOGONLY" : "";
 
                 // An entry with blank info and no exception writes nothing, neither to the file
                 // nor to the event log.
@@ -817,17 +816,17 @@ namespace Logger
                     // the exception. The marker always holds its column, so column positions stay
                     // the same for every line.
                     if (ex != null && !string.IsNullOrWhiteSpace(info))
-                        logContent.Add(string.Format("{0:u}\t{5}\t{1}\t{2}\t{3}\t{4}", _lastTimeStamp, GetEnumDescription(level), jobid, info, ex, lo));
+                        logContent.Add(string.Format("{0:u}\t{5}\t{1}\t{2}\t{3}\t{4}", _lastTimeStamp, GetEnumDescription(level), jobid, info, ex, logOnlyMarker));
                     else if (ex != null)
-                        logContent.Add(string.Format("{0:u}\t{4}\t{1}\t{2}\t{3}", _lastTimeStamp, GetEnumDescription(level), jobid, ex, lo));
+                        logContent.Add(string.Format("{0:u}\t{4}\t{1}\t{2}\t{3}", _lastTimeStamp, GetEnumDescription(level), jobid, ex, logOnlyMarker));
                     else
-                        logContent.Add(string.Format("{0:u}\t{4}\t{1}\t{2}\t{3}", _lastTimeStamp, GetEnumDescription(level), jobid, info, lo));
+                        logContent.Add(string.Format("{0:u}\t{4}\t{1}\t{2}\t{3}", _lastTimeStamp, GetEnumDescription(level), jobid, info, logOnlyMarker));
 
                     // The inner exception gets its own line with the same prefix. Only the direct
                     // inner exception gets this line; deeper ones appear only inside the outer
                     // exception's text.
                     if (ex != null && ex.InnerException != null)
-                        logContent.Add(string.Format("{0:u}\t{4}\t{1}\t{2}\t InnerException {3}", _lastTimeStamp, GetEnumDescription(level), jobid, ex.InnerException, lo));
+                        logContent.Add(string.Format("{0:u}\t{4}\t{1}\t{2}\t InnerException {3}", _lastTimeStamp, GetEnumDescription(level), jobid, ex.InnerException, logOnlyMarker));
 
                     bool retry = true;
 
