@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
-using PrilaVio.AttchdPrps;
+using PrilaVio.AttachedProperties;
 
 namespace PrilaVio.Converter {
     public class ListContainsStringToVisibilityConverter : IMultiValueConverter {
@@ -30,7 +30,7 @@ namespace PrilaVio.Converter {
             }
             // ValidEntries is checked first and Tag second; both hold space-separated tokens
             // compared by exact, case-sensitive equality.
-            if (_controlToBeChanged.GetValue(AP.ValidEntriesProperty) != null && !string.IsNullOrWhiteSpace((string)_controlToBeChanged.GetValue(AP.ValidEntriesProperty)) && !string.IsNullOrWhiteSpace(_value.ToString()) && Array.FindIndex((((string)_controlToBeChanged.GetValue(AP.ValidEntriesProperty)).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)), _compareValue => _compareValue == _value) >= 0) {
+            if (_controlToBeChanged.GetValue(ElementProperties.ValidEntriesProperty) != null && !string.IsNullOrWhiteSpace((string)_controlToBeChanged.GetValue(ElementProperties.ValidEntriesProperty)) && !string.IsNullOrWhiteSpace(_value.ToString()) && Array.FindIndex((((string)_controlToBeChanged.GetValue(ElementProperties.ValidEntriesProperty)).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)), _compareValue => _compareValue == _value) >= 0) {
                 return _supportInverse ? Visibility.Collapsed : Visibility.Visible;
             } 
             // Tag is cast to string, so a non-string Tag throws here.

@@ -1,11 +1,11 @@
 using System.Windows;
 
-namespace PrilaVio.AttchdPrps {
+namespace PrilaVio.AttachedProperties {
     /// <summary>
     /// Attached properties for text controls: a placeholder string and a space-separated list of
     /// entries read by ListContainsStringToVisibilityConverter.
     /// </summary>
-    public static class AP {
+    public static class ElementProperties {
         /// <summary>
         /// Null by default, meaning no placeholder is set.
         /// </summary>
@@ -13,7 +13,7 @@ namespace PrilaVio.AttchdPrps {
             DependencyProperty.RegisterAttached(
                 name: "Placeholder",
                 propertyType: typeof(string),
-                ownerType: typeof(AP),
+                ownerType: typeof(ElementProperties),
                 defaultMetadata: new FrameworkPropertyMetadata(defaultValue: null));
 
         public static string GetPlaceholder(UIElement element) {
@@ -31,7 +31,7 @@ namespace PrilaVio.AttchdPrps {
             DependencyProperty.RegisterAttached(
                 name: "ValidEntries",
                 propertyType: typeof(string),
-                ownerType: typeof(AP),
+                ownerType: typeof(ElementProperties),
                 defaultMetadata: new FrameworkPropertyMetadata(defaultValue: null));
 
         public static string GetValidEntries(UIElement element) {
