@@ -30,11 +30,11 @@ namespace PrilaVio.Converter {
             }
             // ValidEntries is checked first and Tag second; both hold space-separated tokens
             // compared by exact, case-sensitive equality.
-            if (_controlToBeChanged.GetValue(ElementProperties.ValidEntriesProperty) != null && !string.IsNullOrWhiteSpace((string)_controlToBeChanged.GetValue(ElementProperties.ValidEntriesProperty)) && !string.IsNullOrWhiteSpace(_value.ToString()) && Array.FindIndex((((string)_controlToBeChanged.GetValue(ElementProperties.ValidEntriesProperty)).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)), _compareValue => _compareValue == _value) >= 0) {
+            if (_controlToBeChanged.GetValue(ElementProperties.ValidEntriesProperty) != null && !string.IsNullOrWhiteSpace((string)_controlToBeChanged.GetValue(ElementProperties.ValidEntriesProperty)) && !string.IsNullOrWhiteSpace(_value) && Array.FindIndex((((string)_controlToBeChanged.GetValue(ElementProperties.ValidEntriesProperty)).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)), _compareValue => _compareValue == _value) >= 0) {
                 return _supportInverse ? Visibility.Collapsed : Visibility.Visible;
             } 
             // Tag is cast to string, so a non-string Tag throws here.
-            if (_controlToBeChanged.Tag != null && !string.IsNullOrWhiteSpace((string)_controlToBeChanged.Tag) && !string.IsNullOrWhiteSpace(_value.ToString()) && Array.FindIndex((((string)_controlToBeChanged.Tag).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)), _compareValue => _compareValue == _value) >= 0) {
+            if (_controlToBeChanged.Tag != null && !string.IsNullOrWhiteSpace((string)_controlToBeChanged.Tag) && !string.IsNullOrWhiteSpace(_value) && Array.FindIndex((((string)_controlToBeChanged.Tag).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)), _compareValue => _compareValue == _value) >= 0) {
                 return _supportInverse ? Visibility.Collapsed : Visibility.Visible;
             } 
 
