@@ -20,14 +20,14 @@ namespace PrilaVio.Converter {
                 // no digits gives 0.
                 Regex _regex = new Regex(@"\d+");
                 MatchCollection _matchCollection = _regex.Matches(value as string);
-                string _valueOnlyNumers = "";
+                string _valueOnlyNumbers = "";
                 foreach (Match _match in _matchCollection) {
                     if (_match.Length > 0) {
-                        _valueOnlyNumers += _match.Value.Trim();
+                        _valueOnlyNumbers += _match.Value.Trim();
                     }
                 }
 
-                int.TryParse(_valueOnlyNumers, out result);
+                int.TryParse(_valueOnlyNumbers, out result);
             }
 
             return result;
