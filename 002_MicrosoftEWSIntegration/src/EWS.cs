@@ -646,21 +646,21 @@ namespace MicrosoftEWSIntegration
         private FolderId GetSubFolderId(string jobId, Folder folder, string subFolderName)
         {
             FolderId ret = null;
-            bool validParams = false;
+            bool invalidParams = false;
 
             if (string.IsNullOrWhiteSpace(subFolderName))
             {
                 logger.Warn(jobId, $"Function[EWSGetSubFolderId/{CallerId}] Missing subfolder name");
-                validParams = true;
+                invalidParams = true;
             }
 
             if (folder == null)
             {
                 logger.Warn(jobId, $"Function[EWSGetSubFolderId/{CallerId}] Missing parent folder");
-                validParams = true;
+                invalidParams = true;
             }
 
-            if (!validParams)
+            if (!invalidParams)
             {
                 try
                 {
