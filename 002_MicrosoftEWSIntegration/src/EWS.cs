@@ -228,16 +228,16 @@ namespace MicrosoftEWSIntegration
                         return null;
                     }
 
-                    WellKnownFolderName folderType = jobData.RuleData.SearchOption == SearchOptions.BrowseInboxOnly ? WellKnownFolderName.Inbox : WellKnownFolderName.MsgFolderRoot;
-                    Mailbox ucTargetMailbox = new Mailbox(jobData.EventData.Recipient);
-                    FolderId folderid = new FolderId(folderType, ucTargetMailbox);
+                    WellKnownFolderName wellKnownFolder = jobData.RuleData.SearchOption == SearchOptions.BrowseInboxOnly ? WellKnownFolderName.Inbox : WellKnownFolderName.MsgFolderRoot;
+                    Mailbox targetMailbox = new Mailbox(jobData.EventData.Recipient);
+                    FolderId folderId = new FolderId(wellKnownFolder, targetMailbox);
                     FolderView fv = new FolderView(int.MaxValue);
                     fv.Traversal = FolderTraversal.Deep;
 
                     try
                     {
-                        if (folderType == WellKnownFolderName.Inbox) ret.AddRange(FindMessages(jobData.JobId, jobData.EventData.MimeId, folderid));
-                        foreach (Folder f in EWSService.FindFolders(folderid, fv).Folders)
+                        if (wellKnownFolder == WellKnownFolderName.Inbox) ret.AddRange(FindMessages(jobData.JobId, jobData.EventData.MimeId, folderId));
+                        foreach (Folder f in EWSService.FindFolders(folderId, fv).Folders)
                         {
                             ret.AddRange(FindMessages(jobData.JobId, jobData.EventData.MimeId, f.Id));
                         }
@@ -561,8 +561,8 @@ namespace MicrosoftEWSIntegration
 
             try
             {
-                Mailbox ucTargetMailbox = new Mailbox(mailboxName);
-                if (ucTargetMailbox == null)
+                Mailbox targetMailbox = new Mailbox(mailboxName);
+                if (targetMailbox == null)
                 {
                     logger.Warn(jobId, $"Function[EWSGetFolderId/{CallerId}] MailBox[{mailboxName}] Can't read the users mailbox");
                     return null;
@@ -573,16 +573,16 @@ namespace MicrosoftEWSIntegration
                 {
                     if (wellKnownFolder.HasValue)
                     {
-                        rootFolder = new FolderId(wellKnownFolder.Value, ucTargetMailbox);
+                        rootFolder = new FolderId(wellKnownFolder.Value, targetMailbox);
                     }
                     else
                     {
-                        rootFolder = new FolderId(WellKnownFolderName.MsgFolderRoot, ucTargetMailbox);
+                        rootFolder = new FolderId(WellKnownFolderName.MsgFolderRoot, targetMailbox);
                     }
                 }
                 else
                 {
-                    rootFolder = new FolderId(WellKnownFolderName.MsgFolderRoot, ucTargetMailbox);
+                    rootFolder = new FolderId(WellKnownFolderName.MsgFolderRoot, targetMailbox);
                 }
                 if (rootFolder == null)
                 {
