@@ -782,9 +782,9 @@ namespace MicrosoftEWSIntegration
             ExtendedPropertyDefinition PR_FULL_FOLDER_PATH = new ExtendedPropertyDefinition(0x66B5, MapiPropertyType.String);
             Folder f = Folder.Bind(EWSService, folderId, new PropertySet(BasePropertySet.FirstClassProperties, PR_FULL_FOLDER_PATH));
 
-            object Path;
-            f.TryGetProperty(PR_FULL_FOLDER_PATH, out Path);
-            return ((string)Path)?.Replace((char)65534, '\\');
+            object path;
+            f.TryGetProperty(PR_FULL_FOLDER_PATH, out path);
+            return ((string)path)?.Replace((char)65534, '\\');
         }
     }
 
