@@ -227,9 +227,9 @@ namespace MicrosoftGraphIntegration
             }
 
             jobData.Status = (ELDADEXJob.JobStatus)ResultSet.GetResultCategory(jobData.LastResult);
-            // A run that is still Processing after all messages and is in log-only mode is
+            // A run that is still OK after all messages and is in log-only mode is
             // reported as a simulation, not as a success.
-            if ((int)result.ReturnCode == (int)ResultSet.ReturnCodes.OK && jobData.RuleData.LogOnly)
+            if (result.ReturnCode == ResultSet.ReturnCodes.OK && jobData.RuleData.LogOnly)
             {
                 result.ReturnCode = ResultSet.ReturnCodes.ProcessedWithLogOnly;
                 jobData.Status = ELDADEXJob.JobStatus.LogOnly;
