@@ -165,18 +165,18 @@ namespace ELDADEXRealTimeResponseData.Config
 			if (string.IsNullOrWhiteSpace(ConfigFileName) || string.IsNullOrWhiteSpace(ConfigBackupPath) || !File.Exists(ConfigFileName)) return false;
 			FileInfo configInfo = new FileInfo(ConfigFileName);
 			string destFilename = Path.Combine(ConfigBackupPath, configInfo.Name);
-			bool saved = true;
-			int maxTries = 0;
-			while (saved)
+			bool retry = true;
+			int tries = 0;
+			while (retry)
 			{
-				maxTries++;
+				tries++;
 				// A new counted name is fetched on every attempt, so a retry does not reuse the
 				// name that failed.
 				string filename = ToolBox.GetFilenameWithCounter(destFilename);
-				try { File.Copy(ConfigFileName, filename); saved = false; }
+				try { File.Copy(ConfigFileName, filename); retry = false; }
 				catch (Exception)
 				{
-					if (maxTries <= 2) Thread.Sleep(500); else return false;
+					if (tries <= 2) Thread.Sleep(500); else return false;
 				}
 			}
 			return true;
