@@ -123,9 +123,9 @@ namespace ELDADEXRealTimeResponseData.Config
                 MemoryStream _memory = new MemoryStream();
                 byte[] _source = Encoding.Unicode.GetBytes(value);
                 ICryptoTransform _transform = new DESCryptoServiceProvider() { Key = Encoding.ASCII.GetBytes(key), IV = Encoding.ASCII.GetBytes(key) }.CreateEncryptor();
-                CryptoStream _e = new CryptoStream(_memory, _transform, CryptoStreamMode.Write);
-                _e.Write(_source, 0, _source.Length);
-                _e.Close();
+                CryptoStream _cryptoStream = new CryptoStream(_memory, _transform, CryptoStreamMode.Write);
+                _cryptoStream.Write(_source, 0, _source.Length);
+                _cryptoStream.Close();
                 return Convert.ToBase64String(_memory.ToArray());
             }
             catch
@@ -147,12 +147,11 @@ namespace ELDADEXRealTimeResponseData.Config
                 MemoryStream _memory = new MemoryStream();
                 byte[] source = Convert.FromBase64String(value);
                 ICryptoTransform _transform = new DESCryptoServiceProvider() { Key = Encoding.ASCII.GetBytes(key), IV = Encoding.ASCII.GetBytes(key) }.CreateDecryptor();
-                CryptoStream _e = new CryptoStream(_memory, _transform, CryptoStreamMode.Write);
-                _e.Write(source, 0, source.Length);
-                _e.Close();
+                CryptoStream _cryptoStream = new CryptoStream(_memory, _transform, CryptoStreamMode.Write);
+                _cryptoStream.Write(source, 0, source.Length);
+                _cryptoStream.Close();
 
-                byte[] _target = _memory.ToArray();
-                return Encoding.Unicode.GetString(_target);
+                return Encoding.Unicode.GetString(_memory.ToArray());
             }
             catch
             { }
