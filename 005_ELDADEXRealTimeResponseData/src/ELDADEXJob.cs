@@ -273,8 +273,7 @@ namespace ELDADEXRealTimeResponseData
                 try
                 {
                     MemoryStream _memory = new MemoryStream(Encoding.UTF8.GetBytes(value));
-                    ELDADEXJob _data = new ELDADEXJob();
-                    _data = (ELDADEXJob)_serializer.ReadObject(_memory);
+                    ELDADEXJob _data = (ELDADEXJob)_serializer.ReadObject(_memory);
                     _data._sourceData = value;
                     ToThis(_data);
                 }
