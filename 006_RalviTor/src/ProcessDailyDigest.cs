@@ -199,11 +199,10 @@ namespace RalviTor
 
             try
             {
-                // Despite the name, these are rule-id folders; the address folders are one level
-                // below.
-                String[] _monitoredMailAddresses = Directory.GetDirectories(Config.DigestPath);
+                // The rule-id folders; the address folders are one level below.
+                String[] _ruleDirectories = Directory.GetDirectories(Config.DigestPath);
 
-                if (_monitoredMailAddresses == null || _monitoredMailAddresses.Length == 0)
+                if (_ruleDirectories == null || _ruleDirectories.Length == 0)
                 {
                     _logger.Debug(
                             String.Format("Function[ProcessDailyDigest] No sub-folder found in: {0}",
@@ -217,28 +216,28 @@ namespace RalviTor
                 {
                     _logger.Trace(
                             String.Format("Function[ProcessDailyDigest] {0} sub-folder found in {1}",
-                                _monitoredMailAddresses.Length,
+                                _ruleDirectories.Length,
                                 Config.DigestPath)
                             );
                 }
 
-                foreach (String _mailAddress in _monitoredMailAddresses)
+                foreach (String _ruleDirectory in _ruleDirectories)
                 {
                     _logger.Debug(
                             String.Format("Function[ProcessDailyDigest] Busy with sub-folder: {0}",
-                                _mailAddress)
+                                _ruleDirectory)
                             );
 
                     if (!KeepAlive)
                         return;
 
-                    String[] _mailDirectories = Directory.GetDirectories(_mailAddress);
+                    String[] _mailDirectories = Directory.GetDirectories(_ruleDirectory);
 
                     if (_mailDirectories == null || _mailDirectories.Length == 0)
                     {
                         _logger.Debug(
                                 String.Format("Function[ProcessDailyDigest] No sub-folder found in: {0}",
-                                    _mailAddress)
+                                    _ruleDirectory)
                                 );
 
                         continue;
@@ -249,7 +248,7 @@ namespace RalviTor
                         _logger.Trace(
                                 String.Format("Function[ProcessDailyDigest] {0} sub-folder found in {1}",
                                     _mailDirectories.Length,
-                                    _mailAddress)
+                                    _ruleDirectory)
                                 );
                     }
 
