@@ -305,18 +305,18 @@ namespace RalviTor
                 _logger.Info($"[DravotecForensicSIEMIntegration/SendMail] Trying to send error notification to Admin.");
 
                 IMicrosoftExchangeApi _exchange = null;
-                var MessageType = "DravotecForensicSIEMIntegration";
+                var callerId = "DravotecForensicSIEMIntegration";
                 if (config.ELDADEXConfiguration.ExchangeServer.Version == ExchangeVersion.GraphApi)
                 {
-                    _exchange = new MessageHandler(config, MessageType);
+                    _exchange = new MessageHandler(config, callerId);
                 }
                 else
                 {
-                    _exchange = new EWS(config, MessageType);
+                    _exchange = new EWS(config, callerId);
                 }
                 if (_exchange.ConnectionEstablished)
                 {
-                    var notification = new NotificationBuilder(_exchange, config, null, QuavaNia.MessageTypes.Admin, MessageType, $"{subject}", $"{content}");
+                    var notification = new NotificationBuilder(_exchange, config, null, QuavaNia.MessageTypes.Admin, callerId, $"{subject}", $"{content}");
                     await notification.SendMailAsync();
                     _logger.Debug($"[DravotecForensicSIEMIntegration/SendMail] Sent mail to Admin.");
                     _logger.Trace($"[DravotecForensicSIEMIntegration/SendMail] Sent mail to Admin: {notification.MailAddress}");
