@@ -316,7 +316,7 @@ namespace RalviTor
                 }
                 if (_exchange.ConnectionEstablished)
                 {
-                    var notification = new NotificationBuilder(_exchange, config, null, QuavaNia.MessageTypes.Admin, callerId, $"{subject}", $"{content}");
+                    var notification = new NotificationBuilder(_exchange, config, null, QuavaNia.MessageTypes.Admin, callerId, subject, content);
                     await notification.SendMailAsync();
                     _logger.Debug($"[DravotecForensicSIEMIntegration/SendMail] Sent mail to Admin.");
                     _logger.Trace($"[DravotecForensicSIEMIntegration/SendMail] Sent mail to Admin: {notification.MailAddress}");
