@@ -201,9 +201,9 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
 
             foreach (Rule rule in baseConfig.ELDADEXConfiguration.Rules)
             {
-                RuleViewModel tmp = new RuleViewModel(rule, ruleViewModels, baseConfig.ELDADEXConfiguration, this);
-                tmp.PropertyChanged += RuleViewModel_PropertyChanged;
-                ruleViewModels.Add(tmp);
+                RuleViewModel ruleViewModel = new RuleViewModel(rule, ruleViewModels, baseConfig.ELDADEXConfiguration, this);
+                ruleViewModel.PropertyChanged += RuleViewModel_PropertyChanged;
+                ruleViewModels.Add(ruleViewModel);
             }
 
             rulesListView = CollectionViewSource.GetDefaultView(ruleViewModels);
@@ -813,9 +813,9 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
         /// </summary>
         private void ExecuteAppRegistration(object obj)
         {
-            MicrosoftGraphAppRegistrationViewModel masterViewModel = new MicrosoftGraphAppRegistrationViewModel(this);
+            MicrosoftGraphAppRegistrationViewModel appRegistrationViewModel = new MicrosoftGraphAppRegistrationViewModel(this);
             View.MicrosoftGraphAppRegistrationWindow window = new View.MicrosoftGraphAppRegistrationWindow();
-            window.DataContext = masterViewModel;
+            window.DataContext = appRegistrationViewModel;
             window.ShowDialog();
         }
         #endregion AppRegistrationCommand
