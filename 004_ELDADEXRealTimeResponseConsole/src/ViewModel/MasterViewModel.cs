@@ -1001,11 +1001,11 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
         /// </summary>
         private void ExecutePublishConfigFile(object obj)
         {
-            string serviceFileName = BaseConfig.BuildTempFileName(BaseConfig.ConfigFileName);
-            if (File.Exists(serviceFileName))
+            string tempFileName = BaseConfig.BuildTempFileName(BaseConfig.ConfigFileName);
+            if (File.Exists(tempFileName))
             {
-                File.Copy(serviceFileName, BaseConfig.ConfigFileName, true);
-                File.Delete(serviceFileName);
+                File.Copy(tempFileName, BaseConfig.ConfigFileName, true);
+                File.Delete(tempFileName);
                 NeedToPublish = false;
                 IsNotPublished = false;
                 PublishConfigFileCommand.RaiseCanExecuteChanged();
