@@ -533,12 +533,12 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
             {
                 if (eldadexEventViewModel.IsSelected)
                 {
-                    FileInfo fiFileInfo = new FileInfo(eldadexEventViewModel.FileName);
-                    string queueFileName = Path.Combine(BaseConfig.QueuePath, fiFileInfo.Name);
+                    FileInfo eventFileInfo = new FileInfo(eldadexEventViewModel.FileName);
+                    string queueFileName = Path.Combine(BaseConfig.QueuePath, eventFileInfo.Name);
 
                     try
                     {
-                        File.Move(fiFileInfo.FullName, queueFileName);
+                        File.Move(eventFileInfo.FullName, queueFileName);
                     }
                     catch
                     {
@@ -603,19 +603,19 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
             {
                 if (eldadexEventViewModel.IsSelected)
                 {
-                    FileInfo fiFileInfo = new FileInfo(eldadexEventViewModel.FileName);
+                    FileInfo eventFileInfo = new FileInfo(eldadexEventViewModel.FileName);
 
                     try
                     {
-                        File.Delete(fiFileInfo.FullName);
+                        File.Delete(eventFileInfo.FullName);
                         // The job file name is the event file name without its extension, then
                         // "@@", the job id, and the extension again. For example, event "abc.json"
                         // with JobId 42 maps to "abc@@42.json" in the data path.
-                        string jsonFileName = Path.Combine(BaseConfig.DataPath, 
-                            ToolBox.RemoveFileExtension(fiFileInfo.Name, fiFileInfo.Extension) + "@@" + eldadexEventViewModel.JobId + fiFileInfo.Extension);
-                        if (File.Exists(jsonFileName))
+                        string jobFileName = Path.Combine(BaseConfig.DataPath, 
+                            ToolBox.RemoveFileExtension(eventFileInfo.Name, eventFileInfo.Extension) + "@@" + eldadexEventViewModel.JobId + eventFileInfo.Extension);
+                        if (File.Exists(jobFileName))
                         {
-                            new ELDADEXJob(jsonFileName) { ActionResult = ELDADEXJob.ActionResults.JobDeletedManually}.Write();
+                            new ELDADEXJob(jobFileName) { ActionResult = ELDADEXJob.ActionResults.JobDeletedManually}.Write();
                         }
                     }
                     catch
