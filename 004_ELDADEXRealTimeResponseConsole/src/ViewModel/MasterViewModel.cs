@@ -1201,9 +1201,9 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
         {
             foreach (RuleViewModel ruleViewModel in ruleViewModels)
             {
-                string name1 = String.IsNullOrWhiteSpace(ruleViewModel.Id) ? "" : ruleViewModel.Id.Trim();
-                string name2 = String.IsNullOrWhiteSpace(name) ? "" : name.Trim();
-                if (name1 == name2) return true;
+                string ruleName = String.IsNullOrWhiteSpace(ruleViewModel.Id) ? "" : ruleViewModel.Id.Trim();
+                string wantedName = String.IsNullOrWhiteSpace(name) ? "" : name.Trim();
+                if (ruleName == wantedName) return true;
             }
             return false;
         }
