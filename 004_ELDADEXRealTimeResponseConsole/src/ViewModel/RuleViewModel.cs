@@ -587,9 +587,9 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
             foreach (var each in rules)
             {
                 if (each.uuid == this.uuid) continue;
-                string trimedEachId = (string.IsNullOrWhiteSpace(each.Id)) ? "" : each.Id.Trim();
-                string trimedThisId = (string.IsNullOrWhiteSpace(Id)) ? "" : Id.Trim();
-                if (trimedEachId == trimedThisId) return false;
+                string trimmedEachId = (string.IsNullOrWhiteSpace(each.Id)) ? "" : each.Id.Trim();
+                string trimmedThisId = (string.IsNullOrWhiteSpace(Id)) ? "" : Id.Trim();
+                if (trimmedEachId == trimmedThisId) return false;
             }
             return true;
         }
