@@ -445,7 +445,7 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
         public void Validate()
         {
             ErrorHelper.Check(string.IsNullOrWhiteSpace(Id), nameof(Id), 1, "Please enter a valid rule name.");
-            ErrorHelper.Check(!IsCheckUniqueId(), nameof(Id), 2, "Rule name must be unique.");
+            ErrorHelper.Check(!IsIdUnique(), nameof(Id), 2, "Rule name must be unique.");
             var invalidCharsString = ToolBox.GetInvalidFilenameCharacters(Id, " ");
             ErrorHelper.Check(invalidCharsString != null, nameof(Id), 3, "Rule name contains illegal character(s) " + invalidCharsString);
             // A folder name is required only when the chosen action moves mail into that folder.
@@ -582,7 +582,7 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
         /// Names are compared after trimming and the comparison is case-sensitive. Null and
         /// whitespace-only names both become "", so two blank names count as duplicates.
         /// </summary>
-        public bool IsCheckUniqueId()
+        public bool IsIdUnique()
         {
             foreach (var each in rules)
             {
