@@ -595,7 +595,7 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
         }
 
         /// <summary>
-        /// The set of actions offered depends on whether the Exchange version is Office365. If the
+        /// The set of actions offered depends on whether the Exchange version is GraphApi. If the
         /// current action is still in the new list it is kept. If not, the second name declared in
         /// Actions is used and the user folder is reset to JunkEmail.
         /// </summary>
