@@ -28,8 +28,8 @@ namespace ELDADEXRealTimeResponseConsole.View
         {
             // Only a data source that implements IRequestCloseViewModel can close the dialog; any
             // other DataContext leaves closing to the user.
-            if (e.NewValue is IRequestCloseViewModel window)
-                window.RequestClose += (s, ea) => { this.Close(); };
+            if (e.NewValue is IRequestCloseViewModel viewModel)
+                viewModel.RequestClose += (s, ea) => { this.Close(); };
         }
     }
 }

@@ -239,7 +239,7 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
             string authority = "https://login.microsoftonline.com/organizations";
             // Public client for the admin who performs the registration. The organizations
             // authority accepts only work or school accounts.
-            IPublicClientApplication applicationBuilder = PublicClientApplicationBuilder.Create(Settings.Default.RegistrationAppId)
+            IPublicClientApplication publicClientApplication = PublicClientApplicationBuilder.Create(Settings.Default.RegistrationAppId)
                 .WithAuthority(authority, true)
                 .WithDefaultRedirectUri()
                 .Build();
@@ -249,7 +249,7 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
             DelegateAuthenticationProvider auth = new DelegateAuthenticationProvider(
                 async (request) =>
                 {
-                    var accounts = await applicationBuilder.GetAccountsAsync().ConfigureAwait(false);
+                    var accounts = await publicClientApplication.GetAccountsAsync().ConfigureAwait(false);
                     var firstAccount = accounts.FirstOrDefault();
 
                     AuthenticationResult result;
@@ -257,11 +257,11 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
                     {
                         // With no cached account, firstAccount is null and the silent call raises
                         // MsalUiRequiredException. That leads to the interactive prompt.
-                        result = await applicationBuilder.AcquireTokenSilent(scopes, firstAccount).ExecuteAsync();
+                        result = await publicClientApplication.AcquireTokenSilent(scopes, firstAccount).ExecuteAsync();
                     }
                     catch (MsalUiRequiredException)
                     {
-                        result = await applicationBuilder.AcquireTokenInteractive(scopes).ExecuteAsync().ConfigureAwait(false);
+                        result = await publicClientApplication.AcquireTokenInteractive(scopes).ExecuteAsync().ConfigureAwait(false);
                     }
 
                     request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", result.AccessToken);
