@@ -298,12 +298,12 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
             try
             {
                 // Create the application, POST https://graph.microsoft.com/v1.0/applications
-                Application applicationToRegister = await graphClient.Applications.Request().AddAsync(application);
+                Application registeredApplication = await graphClient.Applications.Request().AddAsync(application);
                 // Step two appears once the app exists, before the secret is created.
                 Step02Visible = true;
 
                 // Set the application values
-                ApplicationId = applicationToRegister.AppId;
+                ApplicationId = registeredApplication.AppId;
 
                 // Create new client secret
                 PasswordCredential passwordCredential = new PasswordCredential
@@ -311,14 +311,14 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
                     DisplayName = ""
                 };
 
-                // POST https://graph.microsoft.com/v1.0/applications(applicationToRegister.id)/addPassword
-                var passwordCred = await graphClient.Applications["{" + applicationToRegister.Id + "}"].AddPassword(passwordCredential).Request().PostAsync();
+                // POST https://graph.microsoft.com/v1.0/applications(registeredApplication.id)/addPassword
+                var passwordCred = await graphClient.Applications["{" + registeredApplication.Id + "}"].AddPassword(passwordCredential).Request().PostAsync();
                 // SecretText is returned only by this call, so it is kept here for the settings.
                 ApplicationSecret = passwordCred.SecretText;
 
                 // Consent is requested with the AppId (client id), not the object Id used in the
                 // addPassword request above.
-                string adminConsentLink = "https://login.microsoftonline.com/common/adminconsent?client_id={" + applicationToRegister.AppId + "}";
+                string adminConsentLink = "https://login.microsoftonline.com/common/adminconsent?client_id={" + registeredApplication.AppId + "}";
 
                 Step03Visible = true;
 
