@@ -11,7 +11,7 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
     /// </summary>
     public class ELDADEXEventViewModel : BaseViewModel
     {
-        private ELDADEXEvent eldaDexEvent;
+        private ELDADEXEvent eldadexEvent;
 
         private string recipient;
         public string Recipient
@@ -181,9 +181,9 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
         /// IsDirty is cleared before Sync runs. UpdateIsDirty has no body, so the setters called
         /// during Sync leave the flag as it is.
         /// </summary>
-        public ELDADEXEventViewModel(ELDADEXEvent eldaDexEvent)
+        public ELDADEXEventViewModel(ELDADEXEvent eldadexEvent)
         {
-            this.eldaDexEvent = eldaDexEvent;
+            this.eldadexEvent = eldadexEvent;
             IsDirty = false;
             Sync();
         }
@@ -193,22 +193,22 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
         }
 
         /// <summary>
-        /// eldaDexEvent must not be null, because Recipient and Sender read it directly. If JobData or
+        /// eldadexEvent must not be null, because Recipient and Sender read it directly. If JobData or
         /// LastResult is missing, the matching job fields stay null.
         /// </summary>
         private void Sync()
         {
-            Recipient = eldaDexEvent.Recipient;
-            Sender = eldaDexEvent.Sender;
-            FileName = eldaDexEvent?.JobData?.FileName;
-            JobId = eldaDexEvent?.JobData?.JobId;
-            JobTimeStamp = eldaDexEvent?.JobData?.JobTimeStamp;
+            Recipient = eldadexEvent.Recipient;
+            Sender = eldadexEvent.Sender;
+            FileName = eldadexEvent?.JobData?.FileName;
+            JobId = eldadexEvent?.JobData?.JobId;
+            JobTimeStamp = eldadexEvent?.JobData?.JobTimeStamp;
             // ReturnCode is nullable, so an event without a result shows no code instead of the
             // enum default.
-            JobReturnCode = eldaDexEvent?.JobData?.LastResult?.ReturnCode;
-            Message = eldaDexEvent?.JobData?.LastResult?.Message;
-            LastExceptionMessage = eldaDexEvent?.JobData?.LastResult?.LastExceptionMessage;
-            LastInnerExceptionMessage = eldaDexEvent?.JobData?.LastResult?.LastInnerExceptionMessage;
+            JobReturnCode = eldadexEvent?.JobData?.LastResult?.ReturnCode;
+            Message = eldadexEvent?.JobData?.LastResult?.Message;
+            LastExceptionMessage = eldadexEvent?.JobData?.LastResult?.LastExceptionMessage;
+            LastInnerExceptionMessage = eldadexEvent?.JobData?.LastResult?.LastInnerExceptionMessage;
         }
     }
 }

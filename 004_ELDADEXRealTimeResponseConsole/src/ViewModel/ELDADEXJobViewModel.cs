@@ -11,7 +11,7 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
     /// </summary>
     public class ELDADEXJobViewModel : BaseViewModel
     {
-        private ELDADEXJob eldaDexJob;
+        private ELDADEXJob eldadexJob;
 
         private string jobId;
         public string JobId
@@ -213,12 +213,12 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
         public Rule Rule { get; set; }
 
         /// <summary>
-        /// eldaDexJob must not be null, because Sync reads its members directly. IsDirty is cleared
+        /// eldadexJob must not be null, because Sync reads its members directly. IsDirty is cleared
         /// first, and the empty UpdateIsDirty leaves it unchanged during Sync.
         /// </summary>
-        public ELDADEXJobViewModel(ELDADEXJob eldaDexJob)
+        public ELDADEXJobViewModel(ELDADEXJob eldadexJob)
         {
-            this.eldaDexJob = eldaDexJob;
+            this.eldadexJob = eldadexJob;
             IsDirty = false;
             Sync();
         }
@@ -234,25 +234,25 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
         /// </summary>
         private void Sync()
         {
-            JobId = eldaDexJob.JobId;
-            JobStatus = eldaDexJob.Status;
-            JobResult = eldaDexJob.ActionResult;
-            TimeStamp = eldaDexJob.TimeStamp;
-            FileName = eldaDexJob.FileName;
+            JobId = eldadexJob.JobId;
+            JobStatus = eldadexJob.Status;
+            JobResult = eldadexJob.ActionResult;
+            TimeStamp = eldadexJob.TimeStamp;
+            FileName = eldadexJob.FileName;
             // Rule is a plain auto-property, so setting it raises no change notification.
-            Rule = eldaDexJob.RuleData;
+            Rule = eldadexJob.RuleData;
 
             // Jobs without event data still show job id, status, result, time stamp and file name.
-            if (eldaDexJob.EventData != null)
+            if (eldadexJob.EventData != null)
             {
-                Recipient = eldaDexJob.EventData.Recipient;
-                Sender = eldaDexJob.EventData.Sender;
-                SourceIP = eldaDexJob.EventData.SourceIp;
-                MimeId = eldaDexJob.EventData.MimeId;
-                RMXId = eldaDexJob.EventData.RMXId;
-                if (eldaDexJob.EventData.MetaData != null)
+                Recipient = eldadexJob.EventData.Recipient;
+                Sender = eldadexJob.EventData.Sender;
+                SourceIP = eldadexJob.EventData.SourceIp;
+                MimeId = eldadexJob.EventData.MimeId;
+                RMXId = eldadexJob.EventData.RMXId;
+                if (eldadexJob.EventData.MetaData != null)
                 {
-                    ThreatType = eldaDexJob.EventData.MetaData.InternalThreatType;
+                    ThreatType = eldadexJob.EventData.MetaData.InternalThreatType;
                 }
             }
         }
