@@ -174,7 +174,7 @@ public partial class MainWindow
       // and saved only once closing proceeds.
       base.OnClosing(e);
 
-      if ((MasterViewModel)DataContext != null
+      if (DataContext != null
       && ((MasterViewModel)DataContext).SettingsViewModel != null)
       {
         ((MasterViewModel)DataContext).SettingsViewModel.SyncBackLocalSettings();
