@@ -168,7 +168,7 @@ public class ServiceControl : BaseViewModel
 
     private async void Timer_Tick(object sender, EventArgs e)
     {
-      RefreshAllMember();
+      RefreshAllMembers();
     }
 
     public DelegateCommand StartCommand
@@ -193,7 +193,7 @@ public class ServiceControl : BaseViewModel
     private void ExecuteStart(object obj)
     {
       Start();
-      RefreshAllMember();
+      RefreshAllMembers();
     }
 
     public DelegateCommand StopCommand
@@ -217,10 +217,10 @@ public class ServiceControl : BaseViewModel
     private void ExecuteStop(object obj)
     {
       Stop();
-      RefreshAllMember();
+      RefreshAllMembers();
     }
 
-    public void RefreshAllMember()
+    public void RefreshAllMembers()
     {
       // The commands are re-queried alongside the status properties, so the buttons and indicators
       // follow the same polled state.
@@ -263,7 +263,7 @@ public class ServiceControl : BaseViewModel
         ServiceController = null;
       }
 
-      RefreshAllMember();
+      RefreshAllMembers();
     }
 
   }

@@ -655,7 +655,7 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
         /// </summary>
         private void ExecuteRefresh(object obj)
         {
-            ServiceControl.RefreshAllMember();
+            ServiceControl.RefreshAllMembers();
 
             GetQueue();
             GetRetries();
@@ -663,7 +663,7 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
             GetErrors();
             Task.Run(() => { GetData(); });
 
-            ServiceControl.RefreshAllMember();
+            ServiceControl.RefreshAllMembers();
         }
         #endregion RefreshCommand
 
