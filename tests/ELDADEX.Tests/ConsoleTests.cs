@@ -33,7 +33,7 @@ namespace ELDADEX.Tests
             Assert.Equal(retried.JobData.FileName, listed.FileName);
             // The retry delete looks for the job file as event name + "@@" + job id in the data folder.
             Assert.Equal(Path.Combine(config.DataPath, "event@@" + listed.JobId + ".json"), job.FileName);
-            Assert.Equal(new[] { job.FileName }, Files.GetELDADEXJobs(config.DataPath, "*.json"));
+            Assert.Equal(new[] { job.FileName }, Files.GetELDADEXJobFiles(config.DataPath, "*.json"));
             Assert.Empty(Files.GetELDADEXEvents(Path.Combine(_dir, "missing"), "*.json"));
         }
 

@@ -24,7 +24,7 @@ namespace ELDADEXRealTimeResponseConsole.Data
 			return FileList;
 		}
 
-		public static List<string> GetELDADEXJobs(string path, string filter)
+		public static List<string> GetELDADEXJobFiles(string path, string filter)
 		{
 			List<string> FileList = new List<string>();
 			if (Directory.Exists(path))

@@ -337,7 +337,7 @@ namespace ELDADEXRealTimeResponseConsole.ViewModel
             OnPropertyChanged(nameof(EventDataInformationText));
 
             List<ELDADEXJobViewModel> jobs = new List<ELDADEXJobViewModel>();
-            foreach (string fileName in Files.GetELDADEXJobs(BaseConfig.DataPath, "*.json"))
+            foreach (string fileName in Files.GetELDADEXJobFiles(BaseConfig.DataPath, "*.json"))
             {
                 jobs.Add(new ELDADEXJobViewModel(new ELDADEXJob(fileName, System.Text.Encoding.UTF8)));
             }
